@@ -35,7 +35,7 @@ namespace DontBuyMilk.Dialogue {
         [ContextMenu("Calibrate head forward from facing reference")] public void CalibrateForward() {
             if (head != null) headForward = head.InverseTransformDirection(Facing.forward);
         }
-        public void LookAt(Transform target, float weight = 1) { gazeTarget = target; gazeWeight = Mathf.Clamp01(weight); }
+        public void LookAt(Transform target = null, float weight = 1) { gazeTarget = target; gazeWeight = Mathf.Clamp01(weight); }
         void Start() {
             if (nearbyPlayerLookRange <= 0 || head == null) return;
             var player = Object.FindFirstObjectByType<PlayerController>();

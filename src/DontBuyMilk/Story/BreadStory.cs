@@ -764,7 +764,7 @@ namespace DontBuyMilk.Story
             // Speech is shortened by 0.48 s so the mouth animation ends a little before the line
             // is cleared.
             float spoken = director.ShowAside("Диктор", line, alien:true,
-                speechDuration:duration - 0.48f, source:televisionVoice);
+                revealSeconds:duration - 0.48f, spatialVoice:televisionVoice);
             if (spoken > 0f) duration = Mathf.Max(duration, spoken + 0.1f);
             for (float elapsed = 0f; elapsed < duration; elapsed += Time.deltaTime)
             {

@@ -80,7 +80,7 @@ namespace DontBuyMilk.Story
         /// Out-of-range indices and empty slots return false instead of throwing. True means the
         /// conversation actually started.
         /// </summary>
-        internal bool Play(int variant)
+        internal bool Play(int variant = 0)
         {
             return variant >= 0 && variant < conversations.Length && conversations[variant] != null &&
                    conversations[variant].TryPlay();
