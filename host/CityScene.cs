@@ -17,10 +17,10 @@ namespace DontBuyMilk.Host;
 //   dragging), its threshold trigger z -6.1..-5.1 leads into the lobby until the ride home; then the shade at
 //   z -8 is gone and the home lift (HomeLift) stands at (0, 0..2.1, -11.8). returnStart (0, 0, -2.5) yaw 180;
 //   the lobby's street return (0, 0, -3.5).
-// Lobby (interior) at (0, 0, -100): arrival (0, 0, -99) yaw 180 facing Ора at (0, 0, -101.5); the schedule
-//   (Inspect) on the east wall (2.85, 1.5, -100); exit door hinged at (-0.6, 0, -97) swinging north, its
-//   threshold trigger z -97.8..-97.
-// Cabin at (0, 0, 100): cabinStart (0, 0, 98) yaw 0 facing the rules (CabinRules) at (0, 1.5, 103.85).
+// Lobby (interior) x -2..2, z -103..-97: arrival (0, 0, -99) yaw 180 facing Ора at (0, 0, -101.5); the schedule
+//   (Inspect) on the east wall at (1.85, 1.5, -99), to the left; exit door hinged at (-0.6, 0, -97) behind,
+//   swinging north, its threshold trigger z -97.8..-97.
+// Cabin at (0, 0, 100): cabinStart (0, 0, 101.5) yaw 0 facing the rules (CabinRules) at (0, 1.5, 103.85).
 // Market at (100, 0, 0): marketStart (100, 0, 0) yaw 0; Куф (Inspector) at (98.8, 0, 1.8) facing the start;
 //   Сема (Medic) at (96.5, 0, -1); the return stop (ReturnTransport) at (102.5, 0..2.4, 0.5). The shop x 97..103,
 //   z 6..12: its door (BakeryDoor, locked until Куф lets Daniel in) hinged at (99.4, 0, 6) swinging north, the
@@ -70,14 +70,14 @@ public static class CityScene
         Trigger("Lift station threshold", new Vector3(0f, 1f, -5.6f), 1f, 180f, street).AddComponent<DistrictThreshold>().Configure(station, stationDoor, false);
 
         Transform lobby = Node("Lift station lobby", new Vector3(0f, 0f, -100f)).transform;
-        Box("Lobby floor", new Vector3(0f, -0.05f, 0f), new Vector3(6f, 0.1f, 6f), lobby);
-        Wall(lobby, -3f, -3f, 3f, -3f); Wall(lobby, -3f, -3f, -3f, 3f); Wall(lobby, 3f, -3f, 3f, 3f);
-        Wall(lobby, -3f, 3f, -0.6f, 3f); Wall(lobby, 0.6f, 3f, 3f, 3f);
+        Box("Lobby floor", new Vector3(0f, -0.05f, 0f), new Vector3(4f, 0.1f, 6f), lobby);
+        Wall(lobby, -2f, -3f, 2f, -3f); Wall(lobby, -2f, -3f, -2f, 3f); Wall(lobby, 2f, -3f, 2f, 3f);
+        Wall(lobby, -2f, 3f, -0.6f, 3f); Wall(lobby, 0.6f, 3f, 2f, 3f);
         DragDoor lobbyDoor = Door("Lobby door", new Vector3(-0.6f, 0f, 3f), new Vector3(0.6f, 1.05f, 0f), new Vector3(1.2f, 2.1f, 0.06f), lobby, -100f);
         Trigger("Lobby threshold", new Vector3(0f, 1f, 2.6f), 0.8f, 0f, lobby).AddComponent<DistrictThreshold>().Configure(station, lobbyDoor, true);
         GameObject keeper = Solid("Ора", new Vector3(0f, 0.9f, -1.5f), new Vector3(0.6f, 1.8f, 0.5f), lobby);
         Use(keeper, "Поговорить", station.Speak);
-        Use(Solid("Lift schedule", new Vector3(2.85f, 1.5f, 0f), new Vector3(0.1f, 0.8f, 1f), lobby), "Читать",
+        Use(Solid("Lift schedule", new Vector3(1.85f, 1.5f, 1f), new Vector3(0.1f, 0.8f, 1f), lobby), "Читать",
             () => station.Inspect("Расписание лифтов. Жилой ходит только для тех, кто возвращается с покупкой."));
         Set(station, "story", story);
         Set(station, "room", lobby.gameObject);
@@ -103,7 +103,7 @@ public static class CityScene
 
         Box("Cabin floor", new Vector3(0f, -0.05f, 0f), new Vector3(4f, 0.1f, 8f), cabin);
         Wall(cabin, -2f, -4f, 2f, -4f); Wall(cabin, -2f, 4f, 2f, 4f); Wall(cabin, -2f, -4f, -2f, 4f); Wall(cabin, 2f, -4f, 2f, 4f);
-        Set(story, "cabinStart", Node("Cabin start", new Vector3(0f, 0f, -2f), cabin).transform);
+        Set(story, "cabinStart", Node("Cabin start", new Vector3(0f, 0f, 1.5f), cabin).transform);
         GameObject rules = Box("Cabin rules", new Vector3(0f, 1.5f, 3.85f), new Vector3(1.2f, 0.8f, 0.1f), cabin);
         Point(story, Role.CabinRules, rules, "Читать", Talk("Cabin rules text", rules.transform, director, "Правила салона",
             "Не кормить стены. Не будить водителя. Истории — только по билету."));

@@ -14,15 +14,18 @@ namespace DontBuyMilk.Host;
 //   wall z 4, a loft ceiling at y 1.35..1.45 over x -5..-3, z 6..8. Kitchen x 1..5, z 4..8 (tile steps), open at
 //   x 2..4. Flat door x 5, z -0.6..0.6. Landing x 5..11, z -4..4; lift cabin x 11..13.5, z -1.25..1.25.
 // Bed x -4.9..-3.7, z -1.1..1.1 (Bed); bedStart (-3, 0, 0) yaw 90, facing the TV (Mother) x -0.95..-0.65,
-//   y 0.5..1.9, z -0.6..0.6, 2 m ahead.
-// Photo on the dresser at (-3.5, 1.05, -3.7); photoStance (-3.5, 0, -2.6) yaw 180.
-// Seven cabinets along the south wall at x -2.4 + i (keepsake i), drawer front z -3.33 (slides 0.35 north), y
-//   0.55..0.75, keepsake on the drawer under a top plate at y 0.86; stand at (x, 0, -2.5) yaw 180, look ~52° down.
-// Switches on the wall z 4 facing south: light switch (-0.5, 1.3), lamp toggle (0.5, 1.3); kitchen switch
-//   (4.5, 1.3, 4.12) facing north with no links. Fridge (Fridge) x 2.6..3.4, z 7.2..7.9, door hinged at x 2.6;
+//   y 0.5..1.9, z -0.6..0.6, 2 m ahead. The news walks Daniel to photoStance (-3.5, 0, -2.5) yaw 180, facing the
+//   photo (Photo) at (-3.5, 1.05, -3.7) on the first cabinet.
+// Seven cabinets along the south wall at x -3.5 + i (keepsake i, 1 m apart: strafe with `key A 0.65`): drawer
+//   front z -3.33 (slides 0.35 north), y 0.55..0.75, keepsake on the drawer under a top plate at y 0.86. From
+//   (x, 0, -2.5) yaw 180 looking 55° down (`mouse 0 -230` after the photo) the same view grabs the closed drawer
+//   (`drag 0 -200` pulls it) and then hits the keepsake (E).
+// Switches 1.3 high (look 22° down from 1 m): on the wall z 4 facing south the light switch (x -0.5, two ceiling
+//   lamps) and the floor lamp's toggle (x 0.5, lamp at (-4.2, 0, 3.2)); the kitchen switch (4.5, 1.3, 4.12) facing
+//   north, no links (finds the kitchen lamp). Fridge (Fridge) x 2.6..3.4, z 7.2..7.9, door hinged at x 2.6;
 //   milk on the table (FinalBread) at (1.8, 0.9, 6.5). Smart home (News) at (4.92, 1.5, 2) facing west.
-// Landing: homeLanding (8.5, 0, -1.5) yaw -90; liftLanding (9.6, 0, 0) yaw 90 facing the lift doors (LiftRide)
-//   at x 10.95, call button (Lift) at (10.87, 1.4, -1); Тири (Neighbor) at (9.8, 0, 2.6) facing west.
+// Landing: homeLanding (9, 0, 0) yaw -90 facing the flat door; liftLanding (9.6, 0, 0) yaw 90 facing the lift doors (LiftRide)
+//   at x 10.95, call button (Lift) at (10.87, 1.4, -1); Тири (Neighbor) at (9.8, 0, 2.6), yaw -120.
 //   Cabin: liftCabin (12, 0, 0) yaw 90 facing the lift's eye (E talks) at (13.35, 1.6, 0).
 // Memory stages far off: summer (0, 0, -60), winter (30, 0, -60).
 public static class HouseScene
@@ -84,7 +87,7 @@ public static class HouseScene
             slide.Configure(new Vector3(0f, 0f, 0.35f), null);
             Set(slide, "playDrawerSounds", true);
             Set(slide, "drawerPullSound", pull); Set(slide, "drawerPushSound", push); Set(slide, "drawerCloseSound", shut);
-            GameObject item = Box(MilkFlashbacks.ItemNames[i], new Vector3(0f, 0.15f, 0.03f), new Vector3(0.2f, 0.1f, 0.2f), drawer.transform);
+            GameObject item = Box(MilkFlashbacks.ItemNames[i], new Vector3(0f, 0.15f, 0.03f), new Vector3(0.4f, 0.1f, 0.2f), drawer.transform);
             var keepsake = item.AddComponent<MilkKeepsake>();
             Set(keepsake, "story", story); Set(keepsake, "index", i); Set(keepsake, "drawer", slide);
             Use(item, "Взять", keepsake.PickUp);
@@ -123,7 +126,7 @@ public static class HouseScene
         Box("Light switch", new Vector3(-0.5f, 1.3f, 3.88f), new Vector3(0.1f, 0.15f, 0.04f), flat).AddComponent<ApartmentLightSwitch>().SetLinkedLights(ceiling);
         Lamp("Kitchen lamp", new Vector3(3f, 2.6f, 6f), flat);
         Box("Kitchen switch", new Vector3(4.5f, 1.3f, 4.12f), new Vector3(0.1f, 0.15f, 0.04f), flat).AddComponent<ApartmentLightSwitch>();
-        GameObject floorLamp = Box("Floor lamp", new Vector3(4.2f, 0.8f, 3.2f), new Vector3(0.3f, 1.6f, 0.3f), flat);
+        GameObject floorLamp = Box("Floor lamp", new Vector3(-4.2f, 0.8f, 3.2f), new Vector3(0.3f, 1.6f, 0.3f), flat);
         GameObject bulb = Shape("Floor lamp bulb", new Vector3(0f, 0.85f, 0f), new Vector3(0.2f, 0.2f, 0.2f), floorLamp.transform);
         GameObject lampSwitch = Box("Lamp switch", new Vector3(0.5f, 1.3f, 3.88f), new Vector3(0.1f, 0.15f, 0.04f), flat);
         var toggle = lampSwitch.AddComponent<InteractionToggle>();
@@ -133,7 +136,7 @@ public static class HouseScene
         Use(lampSwitch, "Лампа", toggle.Toggle);
 
         // The landing: lift, its cabin and eye, the neighbour and his ending variants.
-        Set(story, "homeLanding", Node("Home landing", new Vector3(8.5f, 0f, -1.5f), null, -90f).transform);
+        Set(story, "homeLanding", Node("Home landing", new Vector3(9f, 0f, 0f), null, -90f).transform);
         Set(story, "liftLanding", Node("Lift landing", new Vector3(9.6f, 0f, 0f), null, 90f).transform);
         Set(story, "liftCabin", Node("Lift cabin", new Vector3(12f, 0f, 0f), null, 90f).transform);
         Set(story, "liftWait", 6f);
@@ -145,8 +148,7 @@ public static class HouseScene
         Set(story, "liftEye", eye);
         Set(story, "liftPupil", Shape("Lift pupil", new Vector3(0f, 0f, -0.05f), new Vector3(0.15f, 0.15f, 0.02f), eye.transform).transform);
 
-        GameObject tiri = Box("Тири", new Vector3(9.8f, 0.9f, 2.6f), new Vector3(0.5f, 1.8f, 0.4f), landing);
-        tiri.transform.rotation = Quaternion.Euler(0f, -120f, 0f);
+        GameObject tiri = Solid("Тири", new Vector3(9.8f, 0.9f, 2.6f), new Vector3(0.5f, 1.8f, 0.4f), landing, -120f);
         DialogueActor neighbor = Character(tiri, true);
         Point(story, Role.Neighbor, tiri, "Поговорить", null, null,
             Talk("Тири glad", tiri.transform, g.director, "Тири", "Вернулся! Заходи вечером, чайник уже стоит.", neighbor, () => story.ChangeAttitude(Role.Neighbor, 1)),
@@ -220,7 +222,8 @@ public static class HouseScene
         return door;
     }
 
-    // A 1.8 m figure box gets a head at 1.6 m, an Animator and, if asked, a 2D face on the head's +z side.
+    // A 1.8 m figure box gets a head at 1.6 m, an Animator and, if asked, a 2D face on the head's +z side with a
+    // spatial voice muffled by walls (AudioOcclusion).
     internal static DialogueActor Character(GameObject body, bool face)
     {
         var actor = body.AddComponent<DialogueActor>();
@@ -231,6 +234,9 @@ public static class HouseScene
         Renderer Part(string name, float x, float y) => Shape(name, new Vector3(x, y, 0.2f), new Vector3(0.06f, 0.03f, 0.01f), actor.head).GetComponent<Renderer>();
         actor.face.Configure(Part("Left eye", -0.06f, 0.03f), Part("Right eye", 0.06f, 0.03f), Part("Mouth", 0f, -0.07f),
             body.GetComponent<Renderer>(), Part("Left brow", -0.06f, 0.08f), Part("Right brow", 0.06f, 0.08f));
+        actor.face.speechSource = Node("Voice", Vector3.zero, actor.head).AddComponent<AudioSource>();
+        actor.face.speechSource.spatialBlend = 1f;
+        Set(actor.face.speechSource.gameObject.AddComponent<AudioOcclusion>(), "emitterRoot", body.transform);
         return actor;
     }
 

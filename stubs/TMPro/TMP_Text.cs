@@ -19,7 +19,7 @@ public abstract class TMP_Text : MaskableGraphic
             if (this.value == value) return;
             this.value = value;
             info = null;
-            Announce(value);
+            Announce();
         }
     }
     internal override string shownText => value;

@@ -22,12 +22,25 @@ public abstract class Graphic : UIBehaviour
     protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
     protected override void OnDestroy() { }
 
-    // A text prints when it appears and on each change while it shows.
+    // A text prints when it appears and when it changes while it shows, once a frame with its final value.
+    static readonly List<Graphic> changed = new();
     private bool shown;
+    private string printed = "";
     internal virtual string shownText => null;
-    protected override void OnEnable() { shown = true; if (!string.IsNullOrEmpty(shownText)) Announce(shownText); }
-    protected override void OnDisable() => shown = false;
-    internal void Announce(string text) { if (shown) Engine.Print($"{gameObject.name}: {text}"); }
+    protected override void OnEnable() { shown = true; Announce(); }
+    protected override void OnDisable() { shown = false; printed = ""; }
+    internal void Announce() { if (shown && !changed.Contains(this)) changed.Add(this); }
+
+    internal static void PrintChanged()
+    {
+        foreach (Graphic g in changed)
+            if (g != null && g.shown && g.shownText != g.printed)
+            {
+                g.printed = g.shownText ?? "";
+                if (g.printed.Length > 0) Engine.Print($"{g.gameObject.name}: {g.printed}");
+            }
+        changed.Clear();
+    }
 }
 
 public abstract class MaskableGraphic : Graphic
@@ -52,7 +65,7 @@ public class Text : MaskableGraphic
         {
             if (this.value == value) return;
             this.value = value;
-            Announce(value);
+            Announce();
         }
     }
     internal override string shownText => value;

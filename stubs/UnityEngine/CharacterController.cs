@@ -58,7 +58,9 @@ public class CharacterController : Collider
                     pos.y += lift;
                     continue;
                 }
-                pos += dir * (depth + 1e-4f);
+                // Walkable ground (up to about 45 degrees) lifts the capsule straight up, so it neither slides
+                // down slopes nor loses speed on them; anything steeper pushes it out along the contact normal.
+                pos += dir.y >= .7f ? Vector3.up * ((depth + 1e-4f) / dir.y) : dir * (depth + 1e-4f);
                 var hit = dir.y > .3f ? CollisionFlags.Below : dir.y < -.3f ? CollisionFlags.Above : CollisionFlags.Sides;
                 flags |= hit;
                 ground |= hit == CollisionFlags.Below;

@@ -32,6 +32,7 @@ public static class Engine
         Cursor.lockState = CursorLockMode.None;
         Cursor.visible = true;
         AudioListener.pause = false;
+        AudioListener.volume = 1f;
         Screen.Reset();
         PlayerPrefs.Unload();
         Resources.Clear();
@@ -62,6 +63,7 @@ public static class Engine
 
     static void Frame()
     {
+        UnityEngine.UI.Graphic.PrintChanged(); // what changed between frames, before a scene swap
         InputState.BeginFrame();
         Time.BeginFrame();
         SceneManager.Update();
@@ -82,6 +84,7 @@ public static class Engine
         Coroutine.RunAll();
         MonoBehaviour.Run(m => m.LateUpdate);
         Object.FlushDestroys();
+        UnityEngine.UI.Graphic.PrintChanged();
         InputState.EndFrame();
     }
 

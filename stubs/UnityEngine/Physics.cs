@@ -210,7 +210,7 @@ internal struct Shape
             Vector3 da = a - C, db = b - C;
             float ax = Vector3.Dot(da, X), ay = Vector3.Dot(da, Y), az = Vector3.Dot(da, Z);
             float dx = Vector3.Dot(db, X) - ax, dy = Vector3.Dot(db, Y) - ay, dz = Vector3.Dot(db, Z) - az, lo = 0f, hi = 1f;
-            for (int i = 0; i < 40; i++)
+            for (int i = 0; i < 30; i++)
             {
                 float m1 = lo + (hi - lo) / 3f, m2 = hi - (hi - lo) / 3f;
                 float g1 = Out(ax + dx * m1, H.x) + Out(ay + dy * m1, H.y) + Out(az + dz * m1, H.z);
