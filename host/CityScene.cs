@@ -17,7 +17,7 @@ namespace DontBuyMilk.Host;
 //   dragging), its threshold trigger z -6.1..-5.1 leads into the lobby until the ride home; then the shade at
 //   z -8 is gone and the home lift (HomeLift) stands at (0, 0..2.1, -11.8). returnStart (0, 0, -2.5) yaw 180;
 //   the lobby's street return (0, 0, -3.5).
-// Lobby (interior) x -2..2, z -103..-97: arrival (0, 0, -99) yaw 180 facing Ора at (0, 0, -101.5); the schedule
+// Lobby (interior) x -2..2, z -103..-97: arrival (0, 0, -99) yaw 180 facing Ора (voiced) at (0, 0, -101.5); the schedule
 //   (Inspect) on the east wall at (1.85, 1.5, -99), to the left; exit door hinged at (-0.6, 0, -97) behind,
 //   swinging north, its threshold trigger z -97.8..-97.
 // Cabin at (0, 0, 100): cabinStart (0, 0, 101.5) yaw 0 facing the rules (CabinRules) at (0, 1.5, 103.85).
@@ -85,7 +85,9 @@ public static class CityScene
         Set(station, "streetReturn", Node("Lift station exit", new Vector3(0f, 0f, -3.5f), street).transform);
         Set(station, "resident", Character(keeper, false));
         Set(station, "residentName", "Ора");
-        Set(station, "conversation", Asset("Вестибюль", "Жилой лифт ждёт тех, кто возвращается с покупкой. Остальным — к Глоту."));
+        DialogueAsset lobbyTalk = Asset("Вестибюль", "Жилой лифт ждёт тех, кто возвращается с покупкой. Остальным — к Глоту.");
+        lobbyTalk.lines[0].voice = Clip("Ора voice", 4f);
+        Set(station, "conversation", lobbyTalk);
         Set(station, "liftPassageShade", shade);
         Set(story, "liftStationEntrance", station);
         lobby.gameObject.SetActive(false);

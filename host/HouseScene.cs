@@ -18,7 +18,7 @@ namespace DontBuyMilk.Host;
 //   photo (Photo) at (-3.5, 1.05, -3.7) on the first cabinet.
 // Seven cabinets along the south wall at x -3.5 + i (keepsake i, 1 m apart: strafe with `key A 0.65`): drawer
 //   front z -3.33 (slides 0.35 north), y 0.55..0.75, keepsake on the drawer under a top plate at y 0.86. From
-//   (x, 0, -2.5) yaw 180 looking 55° down (`mouse 0 -230` after the photo) the same view grabs the closed drawer
+//   (x, 0, -2.5) yaw 180 looking 55° down (`mouse 0 -230` after the photo walk, which leaves the view 30° down) the same view grabs the closed drawer
 //   (`drag 0 -200` pulls it) and then hits the keepsake (E).
 // Switches 1.3 high (look 22° down from 1 m): on the wall z 4 facing south the light switch (x -0.5, two ceiling
 //   lamps) and the floor lamp's toggle (x 0.5, lamp at (-4.2, 0, 3.2)); the kitchen switch (4.5, 1.3, 4.12) facing
@@ -62,7 +62,9 @@ public static class HouseScene
         // The TV faces the bed (its set's +z points at the room); the receiver and the Earth screen sit on its glass.
         Transform tv = Node("Television", new Vector3(-0.8f, 0f, 0f), flat, -90f).transform;
         Point(story, Role.Mother, "TV", new Vector3(0f, 1.2f, 0f), new Vector3(1.2f, 1.4f, 0.3f), tv, "Смотреть телевизор");
-        Set(story, "televisionAlien", Shape("Television receiver", new Vector3(0f, 1.2f, 0.17f), new Vector3(0.9f, 0.6f, 0.02f), tv));
+        GameObject receiver = Shape("Television receiver", new Vector3(0f, 1.2f, 0.17f), new Vector3(0.9f, 0.6f, 0.02f), tv);
+        receiver.GetComponent<Renderer>().sharedMaterial.mainTexture = new Texture2D(96, 72) { name = "Receiver face" }; // TelevisionMouth's size
+        Set(story, "televisionAlien", receiver);
         Set(story, "portraitScreen", Shape("Earth screen", new Vector3(0f, 1.2f, 0.16f), new Vector3(0.9f, 0.6f, 0.02f), tv));
         foreach (string clip in new[] { "motherTuningCup", "motherTuningMemory", "motherTuningCall", "motherGreeting", "motherCupMessage" })
             Set(story, clip, Clip("Mother " + clip.Substring(6), 4f));

@@ -34,8 +34,8 @@ public static class Program
         switch (word[0].ToLowerInvariant())
         {
             case "quit": return false;
-            case "key" when word.Length == 2 && Enum.TryParse(word[1], true, out Key key): Engine.Press(key); return true;
-            case "key" when word.Length == 3 && Enum.TryParse(word[1], true, out Key key) && !float.IsNaN(n[1]): Engine.Hold(key, n[1]); return true;
+            case "key" when word.Length is 2 or 3 && Keys(word[1]) is { } keys && (word.Length == 2 || !float.IsNaN(n[1])):
+                Engine.Hold(keys, word.Length == 2 ? 0 : n[1]); return true;
             case "mouse" when word.Length == 3 && numbers: Engine.MoveMouse(new Vector2(n[0], n[1])); return true;
             case "click" when word.Length == 1: Engine.Click(); return true;
             case "drag" when word.Length == 3 && numbers: Engine.Drag(new Vector2(n[0], n[1])); return true;
@@ -46,6 +46,13 @@ public static class Program
         }
         Engine.Print($"host: unknown command \"{line.Trim()}\"");
         return true;
+    }
+
+    // One key, or several held together: `LeftShift+W`.
+    static Key[] Keys(string names)
+    {
+        var keys = names.Split('+').Select(name => Enum.TryParse(name, true, out Key key) ? key : Key.None).ToArray();
+        return keys.Contains(Key.None) ? null : keys;
     }
 
     static bool Is(string value, string text) => string.Equals(value?.Trim(), text, StringComparison.OrdinalIgnoreCase);

@@ -89,13 +89,13 @@ public static class Engine
     }
 
     // Input: each helper holds the control for its frames, then lets go.
-    public static void Press(Key key) => Hold(key, Time.FrameSeconds);
+    public static void Press(Key key) => Hold(new[] { key }, Time.FrameSeconds);
 
-    public static void Hold(Key key, float seconds)
+    public static void Hold(Key[] keys, float seconds)
     {
-        InputState.SetKey(key, true);
+        foreach (Key key in keys) InputState.SetKey(key, true);
         Step(Math.Max(1, (int)Math.Round(seconds * 60f)));
-        InputState.SetKey(key, false);
+        foreach (Key key in keys) InputState.SetKey(key, false);
     }
 
     public static void MoveMouse(Vector2 delta)
