@@ -36,7 +36,7 @@ public class EventSystem : UIBehaviour
         alreadySelecting = false;
     }
 
-    private void OnEnable()
+    protected override void OnEnable()
     {
         if (!systems.Contains(this)) systems.Add(this);
     }
