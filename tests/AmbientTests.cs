@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using DontBuyMilk.Building;
 using DontBuyMilk.City;
 using DontBuyMilk.Dialogue;
@@ -15,22 +13,7 @@ namespace DontBuyMilk.Tests;
 // The ambient parts: traffic, the pedestrian, the lift's eye, voice occlusion, faces and the flat's layout.
 public class AmbientTests
 {
-    static readonly FieldInfo RunField = typeof(BreadStory).GetField("run", BindingFlags.NonPublic | BindingFlags.Static);
-
-    // The scene loaded over the menu with a run holding `progress` (none: the scene's own new run).
-    static Play Load(string scene, params (string field, object value)[] progress)
-    {
-        var play = new Play();
-        object run = progress.Length == 0 ? null : Activator.CreateInstance(RunField.FieldType);
-        foreach (var (name, value) in progress)
-        {
-            FieldInfo field = RunField.FieldType.GetField(name);
-            field.SetValue(run, value is string chapter ? Enum.Parse(field.FieldType, chapter) : value);
-        }
-        RunField.SetValue(null, run);
-        Engine.LoadScene(scene);
-        return play.Run("wait 1");
-    }
+    static Play Load(string scene, params (string field, object value)[] progress) => Play.Prepared(scene, progress).Run("wait 1");
 
     static float Yaw(Transform t) => t.rotation.eulerAngles.y;
 
@@ -114,7 +97,7 @@ public class AmbientTests
     [Fact]
     public void TheLiftsPupilFollowsDanielAcrossTheCabin()
     {
-        var play = Load(Scenes.House, ("awake", true), ("chapter", "Landing"), ("liftCalled", true), ("liftArrived", true));
+        var play = Load(Scenes.House, ("awake", true), ("chapter", BreadStory.Chapter.Landing), ("liftCalled", true), ("liftArrived", true));
         var player = Play.Find<PlayerController>();
         Transform pupil = Play.Find<Transform>("Lift eye").Find("Lift pupil");
         player.WarpTo(new Vector3(9.6f, 0f, 0f), 90f); // liftLanding

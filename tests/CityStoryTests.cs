@@ -13,13 +13,6 @@ namespace DontBuyMilk.Tests;
 public class CityStoryTests
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-    static object Run => typeof(BreadStory).GetField("run", Any).GetValue(null);
-    static object Of(string field) => Run.GetType().GetField(field).GetValue(Run);
-    static void Set(params (string field, object value)[] values)
-    {
-        foreach (var (field, value) in values) Run.GetType().GetField(field).SetValue(Run, value);
-    }
-    static T Story<T>(string field) => (T)typeof(BreadStory).GetField(field, Any).GetValue(Play.Find<BreadStory>());
     static object Call(string method, params object[] args) =>
         typeof(BreadStory).GetMethod(method, Any).Invoke(Play.Find<BreadStory>(), args);
     static void Warp(float x, float z, float yaw) => Play.Find<PlayerController>().WarpTo(new Vector3(x, 0f, z), yaw);
@@ -28,9 +21,9 @@ public class CityStoryTests
     static Play City(float x, float z, float yaw, string sector, params (string, object)[] state)
     {
         var play = new Play(Scenes.City).Run("wait 1");
-        Set(state);
-        Story<GameObject>("streetSector").SetActive(sector == "streetSector");
-        Story<GameObject>(sector).SetActive(true);
+        Play.SetRun(state);
+        Play.Story<GameObject>("streetSector").SetActive(sector == "streetSector");
+        Play.Story<GameObject>(sector).SetActive(true);
         Warp(x, z, yaw);
         return play.Run("wait 0.3");
     }
@@ -46,10 +39,10 @@ public class CityStoryTests
         play.Run("button Ленточка на запястье", "wait 4");
         Assert.False(Play.Find<MemoryScannerPresentation>().IsActive);
         Assert.True(play.Saw("Хорошая история, но в дорогу я беру что-нибудь попроще."));
-        Assert.Equal((false, 0), ((bool)Of("transitPaid"), (int)Of("spentMemories")));
+        Assert.Equal((false, 0), ((bool)Play.RunValue("transitPaid"), (int)Play.RunValue("spentMemories")));
         play.Run("key E", "wait 1", "key Digit1", "wait 1", "key E", "wait 3", "button Девочка на солнечном лугу", "wait 4");
         Assert.True(play.Saw("Считай, за проезд заплачено."));
-        Assert.Equal((true, 1), ((bool)Of("transitPaid"), (int)Of("spentMemories")));
+        Assert.Equal((true, 1), ((bool)Play.RunValue("transitPaid"), (int)Play.RunValue("spentMemories")));
         Assert.True(play.Saw("Сесть в транспорт."));
     }
 
@@ -59,13 +52,13 @@ public class CityStoryTests
         var play = City(0f, 0f, 36.9f, "streetSector");
         play.Run("key E", "wait 1");
         Assert.True(play.Saw("Нужно договориться с Глотом о проезде."));
-        Set(("transitPaid", true), ("spentMemories", 1));
+        Play.SetRun(("transitPaid", true), ("spentMemories", 1));
         play.Run("key E", "wait 4");
-        Assert.True(Story<GameObject>("transitCabin").activeSelf && !Story<GameObject>("streetSector").activeSelf);
+        Assert.True(Play.Story<GameObject>("transitCabin").activeSelf && !Play.Story<GameObject>("streetSector").activeSelf);
         Assert.True(play.Saw("sound: Worm mouth") && play.Saw("sound: Worm interior") && play.Saw("Доехать до архивного рынка."));
         play.Run("wait 8");
-        Assert.Equal(Chapter.Market, Of("chapter"));
-        Assert.True(Story<GameObject>("marketSector").activeSelf && !Story<GameObject>("transitCabin").activeSelf);
+        Assert.Equal(Chapter.Market, Play.RunValue("chapter"));
+        Assert.True(Play.Story<GameObject>("marketSector").activeSelf && !Play.Story<GameObject>("transitCabin").activeSelf);
         Assert.True(Vector3.Distance(Play.Find<PlayerController>().transform.position, new Vector3(100f, 0f, 0f)) < 0.5f);
         Assert.True(play.Saw("Архивный рынок! Выходи, и удачи с бутылкой."));
     }
@@ -82,10 +75,10 @@ public class CityStoryTests
         Assert.False(play.Saw("Девочка на солнечном лугу")); // spent on the fare, not offered again
         play.Run("button Ленточка на запястье", "wait 5", "key E", "wait 1");
         Assert.True(play.Saw("Оставь запись и проходи."));
-        Assert.Equal((true, 3), ((bool)Of("inspectionPassed"), (int)Of("spentMemories")));
+        Assert.Equal((true, 3), ((bool)Play.RunValue("inspectionPassed"), (int)Play.RunValue("spentMemories")));
         Warp(100f, 4.3f, 0f);
         play.Run("wait 0.5", "key E", "wait 1.5", "key W 2", "wait 0.5");
-        Assert.Equal(Chapter.Bakery, Of("chapter"));
+        Assert.Equal(Chapter.Bakery, Play.RunValue("chapter"));
         Assert.True(play.Saw("Показать Паху оставшиеся воспоминания."));
     }
 
@@ -94,7 +87,7 @@ public class CityStoryTests
     {
         var play = City(100f, 8.5f, 0f, "marketSector", ("chapter", Chapter.Bakery), ("transitPaid", true),
             ("inspectionPassed", true), ("spentMemories", 63));
-        var door = Story<DragDoor>("shopDoor"); // Daniel came in through it
+        var door = Play.Story<DragDoor>("shopDoor"); // Daniel came in through it
         door.enabled = true;
         door.Open();
         play.Run("key E", "wait 4.5");
@@ -107,12 +100,12 @@ public class CityStoryTests
         Assert.True(play.Saw("Пусто. Я даже не помню, что хотел показать следующим."));
         play.Run("button Последнее воспоминание о маме", "wait 4", "key E", "wait 4", "key E", "wait 4", "key Digit1",
             "wait 4", "key E", "wait 4", "key E", "wait 4", "key E", "wait 1");
-        Assert.Equal((true, false), ((bool)Of("memorySold"), (bool)Of("hasMotherPhoto")));
-        Assert.True(Story<GameObject>("photoOnCounter").activeSelf && !Story<GameObject>("shopBread").activeSelf);
+        Assert.Equal((true, false), ((bool)Play.RunValue("memorySold"), (bool)Play.RunValue("hasMotherPhoto")));
+        Assert.True(Play.Story<GameObject>("photoOnCounter").activeSelf && !Play.Story<GameObject>("shopBread").activeSelf);
         Assert.NotNull(Play.Find<AudioListener>().GetComponent<AudioLowPassFilter>()); // the memory interference
         play.Run("key S 2.5", "wait 1");
-        Assert.Equal(Chapter.Returning, Of("chapter"));
-        Assert.False(Story<GameObject>("milkShop").activeSelf);
+        Assert.Equal(Chapter.Returning, Play.RunValue("chapter"));
+        Assert.False(Play.Story<GameObject>("milkShop").activeSelf);
         Assert.True(play.Saw("Сесть в обратный транспорт у места высадки."));
     }
 
@@ -122,7 +115,7 @@ public class CityStoryTests
         var play = City(101f, 0.5f, 90f, "marketSector", ("chapter", Chapter.Returning), ("transitPaid", true),
             ("inspectionPassed", true), ("memorySold", true), ("hasMotherPhoto", false), ("spentMemories", 127));
         play.Run("key E", "wait 12");
-        Assert.True((bool)Of("returnedToStreet") && Story<GameObject>("streetSector").activeSelf);
+        Assert.True((bool)Play.RunValue("returnedToStreet") && Play.Story<GameObject>("streetSector").activeSelf);
         Assert.True(play.Saw("Вернуться домой через жилой лифт."));
         play.Run("drag 0 300", "wait 1", "key W 3.5", "wait 0.5", "key E", "wait 3");
         Assert.Equal("scene: House", play.Lines.Last(l => l.StartsWith("scene: ")));
@@ -145,14 +138,14 @@ public class CityStoryTests
         new Play(Scenes.City).Run("wait 1");
         Call("AcceptTravelStory", Role.Driver, 0);
         Call("AcceptTravelStory", Role.Driver, 3); // already paid
-        Assert.Equal((true, 1), ((bool)Of("transitPaid"), (int)Of("spentMemories")));
-        Set(("chapter", Chapter.Market));
+        Assert.Equal((true, 1), ((bool)Play.RunValue("transitPaid"), (int)Play.RunValue("spentMemories")));
+        Play.SetRun(("chapter", Chapter.Market));
         Call("AcceptTravelStory", Role.Inspector, 0); // spent on the fare
         Call("AcceptTravelStory", Role.Inspector, 2); // not taken here
-        Assert.Equal((false, 1), ((bool)Of("inspectionPassed"), (int)Of("spentMemories")));
+        Assert.Equal((false, 1), ((bool)Play.RunValue("inspectionPassed"), (int)Play.RunValue("spentMemories")));
         Call("AcceptTravelStory", Role.Inspector, 1);
         Call("AcceptTravelStory", Role.Inspector, 3);
-        Assert.Equal((true, 3), ((bool)Of("inspectionPassed"), (int)Of("spentMemories")));
+        Assert.Equal((true, 3), ((bool)Play.RunValue("inspectionPassed"), (int)Play.RunValue("spentMemories")));
     }
 
     [Fact]
@@ -160,16 +153,16 @@ public class CityStoryTests
     {
         new Play(Scenes.City).Run("wait 1");
         bool Offered() => (bool)typeof(BreadStory).GetProperty("CanOfferMotherMemory", Any).GetValue(Play.Find<BreadStory>());
-        Set(("chapter", Chapter.Market), ("spentMemories", 127));
+        Play.SetRun(("chapter", Chapter.Market), ("spentMemories", 127));
         Assert.False(Offered());
-        Set(("chapter", Chapter.Bakery), ("spentMemories", 126));
+        Play.SetRun(("chapter", Chapter.Bakery), ("spentMemories", 126));
         Assert.False(Offered());
         Call("ExchangeMotherPhoto");
-        Assert.False((bool)Of("memorySold"));
-        Set(("spentMemories", 127));
+        Assert.False((bool)Play.RunValue("memorySold"));
+        Play.SetRun(("spentMemories", 127));
         Assert.True(Offered());
         Call("ExchangeMotherPhoto");
-        Assert.True((bool)Of("memorySold") && !Offered());
+        Assert.True((bool)Play.RunValue("memorySold") && !Offered());
     }
 
     [Fact]
@@ -182,16 +175,16 @@ public class CityStoryTests
             play.Run("wait 0.1");
             Warp(100f, toZ, 0f);
             play.Run("wait 0.1");
-            return (Chapter)Of("chapter");
+            return (Chapter)Play.RunValue("chapter");
         }
         Assert.Equal(Chapter.Market, Cross(7.5f)); // not before Куф lets him in
-        Set(("inspectionPassed", true));
+        Play.SetRun(("inspectionPassed", true));
         Assert.Equal(Chapter.Bakery, Cross(7.5f));
         Assert.Equal(Chapter.Market, Cross(4.5f)); // out without the milk
         Assert.Equal(Chapter.Bakery, Cross(7.5f));
-        Set(("memorySold", true));
+        Play.SetRun(("memorySold", true));
         Assert.Equal(Chapter.Bakery, Cross(7.5f)); // inward again changes nothing
         Assert.Equal(Chapter.Returning, Cross(4.5f));
-        Assert.False(Story<GameObject>("milkShop").activeSelf);
+        Assert.False(Play.Story<GameObject>("milkShop").activeSelf);
     }
 }

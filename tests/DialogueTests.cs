@@ -11,8 +11,6 @@ namespace DontBuyMilk.Tests;
 
 public class DialogueTests
 {
-    static object Get(object target, string field) =>
-        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
     static Cue Signal(string name) => new() { kind = DialogueAsset.CueKind.Signal, actor = "", name = name };
 
@@ -28,7 +26,7 @@ public class DialogueTests
         var glot = Play.Find<DialogueActor>("Глот");
         Assert.True(player.IsMovementInputBlocked && player.IsLookInputBlocked && Cursor.visible);
         Assert.False(player.GameplayCamera.enabled);
-        Assert.Equal(player.GameplayCamera.transform, Get(glot, "gazeTarget"));
+        Assert.Equal(player.GameplayCamera.transform, Play.Field(glot, "gazeTarget"));
 
         play.Run("wait 5", "key Digit2", "wait 1", "key E"); // «Почему ты берёшь истории?»; E completes his answer
         Assert.True(play.Saw("Line: Смены длинные."));
@@ -41,7 +39,7 @@ public class DialogueTests
         Assert.False(player.IsMovementInputBlocked || player.IsLookInputBlocked || player.IsCursorCaptureBlocked);
         Assert.True(player.GameplayCamera.enabled);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
-        Assert.Null(Get(glot, "gazeTarget"));
+        Assert.Null(Play.Field(glot, "gazeTarget"));
     }
 
     [Fact]
@@ -71,7 +69,7 @@ public class DialogueTests
         Assert.False(director.IsPlaying);
         Assert.Null(director.GetComponent<AudioSource>());
         play.Run("wait 18");
-        Assert.False(((GameObject)Get(Play.Find<DialogueView>(), "panel")).activeSelf);
+        Assert.False(((GameObject)Play.Field(Play.Find<DialogueView>(), "panel")).activeSelf);
     }
 
     // The key that starts a talk (E on Глот) does not also complete its first line's reveal; the next press does.
@@ -80,9 +78,9 @@ public class DialogueTests
     {
         var play = new Play(Scenes.City).Run("wait 1", "key E");
         var view = Play.Find<DialogueView>();
-        Assert.True((bool)Get(view, "revealing"));
+        Assert.True((bool)Play.Field(view, "revealing"));
         play.Run("key E");
-        Assert.False((bool)Get(view, "revealing"));
+        Assert.False((bool)Play.Field(view, "revealing"));
     }
 
     // An empty destination finishes (onFinished), a named but missing one warns and cancels (onCancelled); one
@@ -138,13 +136,13 @@ public class DialogueTests
         } });
 
         chat.Play();
-        Assert.Equal(stitcher.EyePoint, Get(conductor, "gazeTarget"));
+        Assert.Equal(stitcher.EyePoint, Play.Field(conductor, "gazeTarget"));
         play.Run("key E", "wait 0.5", "key Digit1");
         Assert.Equal(new[] { "chosen", "exit", "enter" }, seen);
         Assert.Contains(Animator.StringToHash("Wave"), animator.triggers);
         Assert.Equal(Animator.StringToHash("Nod"), animator.currentState);
         Assert.True(play.Saw("Dialogue signal '/unbound' is missing"));
-        Assert.Null(Get(conductor, "gazeTarget"));
+        Assert.Null(Play.Field(conductor, "gazeTarget"));
     }
 
     // The same speaker and line always get the same clip, the one nearest the line's spoken length (90 letters, 3 s).

@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using System.Reflection;
 using DontBuyMilk.Host;
 using DontBuyMilk.Story;
 using UnityEngine;
@@ -11,26 +9,11 @@ namespace DontBuyMilk.Tests;
 
 public class EndingTests
 {
-    const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-    static readonly FieldInfo Run = typeof(BreadStory).GetField("run", Any);
-
-    static object Progress => Run.GetValue(null);
-    static object Get(string field) => Progress.GetType().GetField(field, Any).GetValue(Progress);
-
     // The run as the home lift leaves it (chapter Final, the milk bought with the last memory), then House loads:
     // Daniel stands on the home landing facing the flat door.
-    static Play Final(int attitude = 0, bool sold = true, bool tasted = false)
-    {
-        var play = new Play(Scenes.Menu);
-        object run = Activator.CreateInstance(Run.FieldType);
-        foreach (var (field, value) in new (string, object)[] { ("chapter", BreadStory.Chapter.Final), ("awake", true),
-                     ("hasMarketAddress", true), ("found", 127), ("memorySold", sold), ("tasted", tasted), ("attitude", attitude) })
-            Run.FieldType.GetField(field, Any).SetValue(run, value);
-        Run.SetValue(null, run);
-        Engine.LoadScene(Scenes.House);
-        play.Run("wait 2");
-        return play;
-    }
+    static Play Final(int attitude = 0, bool sold = true, bool tasted = false) =>
+        Play.Prepared(Scenes.House, ("chapter", BreadStory.Chapter.Final), ("awake", true), ("hasMarketAddress", true),
+            ("found", 127), ("memorySold", sold), ("tasted", tasted), ("attitude", attitude)).Run("wait 2");
 
     static void Place(Vector3 position, float yaw) => Play.Find<PlayerController>().WarpTo(position, yaw);
 
@@ -66,7 +49,7 @@ public class EndingTests
         foreach (string line in end) Assert.True((at = play.Lines.FindIndex(at + 1, l => l.StartsWith(line))) > 0, line);
 
         play.Run("button Play", "wait 6");                     // a fresh run wakes in bed again
-        Assert.Equal(BreadStory.Chapter.Home, Get("chapter"));
+        Assert.Equal(BreadStory.Chapter.Home, Play.RunValue("chapter"));
         Assert.Contains(play.Lines.Skip(at), l => l.Contains("Новый день"));
     }
 
@@ -85,7 +68,7 @@ public class EndingTests
             play = Final(sold: sold, tasted: tasted);
             Play.Find<BreadStory>().FinishStory();
             play.Run("wait 12");
-            Assert.Equal(BreadStory.Chapter.Final, Get("chapter"));
+            Assert.Equal(BreadStory.Chapter.Final, Play.RunValue("chapter"));
             Assert.False(play.Saw("Ending:"));
             Assert.Equal("scene: House", play.Lines.Last(l => l.StartsWith("scene:")));
         }
@@ -99,10 +82,10 @@ public class EndingTests
         var story = Play.Find<BreadStory>();
         story.ChangeAttitude(Role.Neighbor, 5);
         story.ChangeAttitude(Role.Neighbor, -1);
-        Assert.Equal(1, Get("attitude"));
+        Assert.Equal(1, Play.RunValue("attitude"));
         story.ChangeAttitude(Role.Driver, -3);
         story.ChangeAttitude(Role.Inspector, -1);
-        Assert.Equal(-1, Get("attitude"));
+        Assert.Equal(-1, Play.RunValue("attitude"));
         play.Run("mouse 1071 0", "wait 0.3", "key E", "wait 3", "key E", "wait 1");
         Assert.True(play.Saw("Line: Мне обязательно знать? Вот и мне не обязательно."));
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using DontBuyMilk.Dialogue;
 using DontBuyMilk.Host;
 using DontBuyMilk.Story;
@@ -15,26 +14,14 @@ namespace DontBuyMilk.Tests;
 // from a prepared run: the menu's reset clears it, the test sets its progress, then House loads over it.
 public class HomeStoryTests
 {
-    static readonly FieldInfo RunField = typeof(BreadStory).GetField("run", BindingFlags.NonPublic | BindingFlags.Static);
-    static object Run => RunField.GetValue(null);
-    static T Get<T>(string field) => (T)Run.GetType().GetField(field).GetValue(Run);
-    static void Put(string field, object value) => Run.GetType().GetField(field).SetValue(Run, value);
-    static T Of<T>(string field) => (T)typeof(BreadStory).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Play.Find<BreadStory>());
     static PlayerController Player => Play.Find<PlayerController>();
     static Vector3 Eye => Player.GameplayCamera.transform.position;
     static readonly (string, object)[] Photo = { ("heardMother", true), ("hasMarketAddress", true), ("hasMotherPhoto", true) };
     static readonly (string, object)[] Packed = Photo.Append(("found", 127)).ToArray();
     static readonly (string, object)[] Awoken = Packed.Append(("triedExit", true)).Append(("smartAttempts", 3)).ToArray();
 
-    static Play Home(params (string field, object value)[] progress)
-    {
-        var play = new Play();
-        RunField.SetValue(null, Activator.CreateInstance(RunField.FieldType));
-        Put("awake", true);
-        foreach (var (field, value) in progress) Put(field, value);
-        Engine.LoadScene(Scenes.House);
-        return play.Run("wait 1");
-    }
+    static Play Home(params (string field, object value)[] progress) =>
+        Play.Prepared(Scenes.House, progress.Prepend(("awake", true)).ToArray()).Run("wait 1");
 
     // Stands at (x, z) facing yaw; pitch looks down by `down` mouse units (10 a degree).
     static void Stand(Play play, float x, float z, float yaw, int down = 0) { Player.WarpTo(new Vector3(x, 0f, z), yaw); play.Run($"mouse 0 {-down}", "wait 0.3"); }
@@ -64,8 +51,8 @@ public class HomeStoryTests
     public void TheNewsPlaysOnTheScreenThenDanielWalksToThePhotoAndTakesIt()
     {
         var play = Home();
-        var receiver = Of<GameObject>("televisionAlien");
-        var door = Of<DragDoor>("bedroomDoor");
+        var receiver = Play.Story<GameObject>("televisionAlien");
+        var door = Play.Story<DragDoor>("bedroomDoor");
         play.Run("key E", "wait 2");
         Assert.True(receiver.activeSelf);
         play.Run("wait 33");
@@ -78,8 +65,8 @@ public class HomeStoryTests
         Assert.True(Vector3.Distance(new Vector3(-3.5f, 0f, -2.5f), Player.transform.position) < 0.2f);
         Objective(play, "Взять фотографию");
         play.Run("key E", "wait 3");
-        Assert.True(Get<bool>("hasMotherPhoto"));
-        Assert.False(Of<GameObject>("paperPhoto").activeSelf);
+        Assert.True((bool)Play.RunValue("hasMotherPhoto"));
+        Assert.False(Play.Story<GameObject>("paperPhoto").activeSelf);
         Assert.True(door.enabled && door.Angle < -90f);
         Objective(play, "Найдите что-нибудь ценное  0/7");
     }
@@ -89,7 +76,7 @@ public class HomeStoryTests
     {
         var play = Home(Photo);
         var flashbacks = Play.Find<MilkFlashbacks>();
-        bool Shown(string stage) => ((Transform)typeof(MilkFlashbacks).GetField(stage, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(flashbacks)).gameObject.activeSelf;
+        bool Shown(string stage) => ((Transform)Play.Field(flashbacks, stage)).gameObject.activeSelf;
         Stand(play, -3.5f, -2.5f, 180f, 550);   // before keepsake 0's drawer, looking into it
         (string stage, float wait, Func<bool> there)[] stages =
         {
@@ -105,7 +92,7 @@ public class HomeStoryTests
             Objective(play, $"Найдите что-нибудь ценное  {i + 1}/7");
         }
         Saw(play, "sound: Camera shutter", "Line: Интересно...", "Line: Что это за девушка?", "sound: Album burst", "Line: М-мне плохо");
-        Put("found", 63);                       // 3, 4 and 5 found too: the glove is the last
+        Play.SetRun(("found", 63)); // 3, 4 and 5 found too: the glove is the last
         Stand(play, 2.5f, -2.5f, 180f, 550);
         play.Run("drag 0 -200", "wait 1", "key E", "wait 9");
         Saw(play, "Line: Старая перчатка.", "Line: Ну кажется, этого хватит?", "Line: Теплее моего ремня");
@@ -116,19 +103,19 @@ public class HomeStoryTests
     public void TheFlatDoorWaitsForAllSevenThenTheSmartHomeWakesOnTheThirdTryAndOpensIt()
     {
         var play = Home(Photo.Append(("found", 63)).ToArray());
-        var door = Of<DragDoor>("flatDoor");
-        var lamp = Of<Light>("partyLamp");
+        var door = Play.Story<DragDoor>("flatDoor");
+        var lamp = Play.Story<Light>("partyLamp");
         Stand(play, 4f, 0f, 90f);
         play.Run("key E", "wait 2.2");
         Saw(play, "Line: Сначала соберусь.");
-        Put("found", 127);
+        Play.SetRun(("found", 127));
         play.Run("key E", "wait 2.2");
         Saw(play, "Line: Заперто.");
         Objective(play, "Вызови умный дом");
         Assert.False(door.enabled || door.Angle != 0f);
         Stand(play, 4f, 2f, 90f);
         play.Run("key E", "wait 2.3", "key E", "wait 2.3");
-        Assert.Equal(2, Get<int>("smartAttempts"));
+        Assert.Equal(2, (int)Play.RunValue("smartAttempts"));
         Assert.False(play.Saw("Line: Ладно. Чего тебе?"));
         play.Run("key E", "wait 5", "key E", "wait 2");
         Saw(play, "Smart home face: -_o", "Smart home face: @_@", "Smart home face: O_O", "Line: У тебя под пальцем", "Line: Ладно. Чего тебе?");
@@ -140,7 +127,7 @@ public class HomeStoryTests
         play.Run("key Digit1", "wait 4", "key E", "wait 2");   // «Открой входную дверь.»
         Saw(play, "Line: Открываю.");
         Assert.True(door.enabled && door.Angle > 90f);
-        Assert.Equal(Chapter.Landing, Get<Chapter>("chapter"));
+        Assert.Equal(Chapter.Landing, (Chapter)Play.RunValue("chapter"));
         Objective(play, "Вызвать лифт");
     }
 
@@ -151,13 +138,13 @@ public class HomeStoryTests
         Stand(play, 9.6f, 0f, 0f);              // the lift landing, facing Тири
         play.Run("key E", "wait 3", "key Digit1", "wait 6");   // «Хочу купить кое-что с Земли.»
         Saw(play, "Line: О, опять куда-то собрался?", "Line: Земное молоко?");
-        Assert.Equal(1, Get<int>("attitude"));
+        Assert.Equal(1, (int)Play.RunValue("attitude"));
         play.Run("key Escape", "wait 1", "mouse 900 0", "wait 0.5", "key E", "wait 1");   // the lift doors: call it
         Objective(play, "Дождаться лифта");
-        Assert.False(Of<GameObject>("liftEye").activeSelf);
+        Assert.False(Play.Story<GameObject>("liftEye").activeSelf);
         play.Run("wait 6");
         Saw(play, "Line: Опять на нижний уровень?");
-        Assert.True(Of<GameObject>("liftEye").activeSelf);
+        Assert.True(Play.Story<GameObject>("liftEye").activeSelf);
         Objective(play, "Войти в лифт и назвать адрес");
         play.Run("key E", "wait 2");             // board
         Assert.True(Vector3.Distance(new Vector3(12f, 0f, 0f), Player.transform.position) < 0.1f);
@@ -165,7 +152,7 @@ public class HomeStoryTests
         Objective(play, "Поехать в город");
         play.Run("key Digit1", "wait 3", "key E", "wait 4");   // «Поехали.»
         Saw(play, "Line: Держись за поручень.", "scene: Vesper District");
-        Assert.Equal(Chapter.Street, Get<Chapter>("chapter"));
+        Assert.Equal(Chapter.Street, (Chapter)Play.RunValue("chapter"));
         Objective(play, "Найти Глота на остановке и оплатить проезд.");
     }
 
@@ -173,13 +160,13 @@ public class HomeStoryTests
     public void TheBedroomDoorStaysShutUntilThePhoto()
     {
         var play = Home();
-        var door = Of<DragDoor>("bedroomDoor");
+        var door = Play.Story<DragDoor>("bedroomDoor");
         Stand(play, -2f, 3f, 0f);
         play.Run("key E", "wait 1", "drag -300 0", "wait 1");
         Saw(play, "Line: Так еще рано...");
         Assert.False(door.enabled || door.Angle != 0f);
         play = Home(Photo);
-        door = Of<DragDoor>("bedroomDoor");
+        door = Play.Story<DragDoor>("bedroomDoor");
         Stand(play, -2f, 3f, 0f);
         play.Run("key E", "wait 2");
         Assert.True(door.Angle < -90f);
@@ -189,14 +176,14 @@ public class HomeStoryTests
     public void TheFridgeTalksOnTheFirstVisitThenOpensItsDoor()
     {
         var play = Home();
-        var door = Of<DragDoor>("fridgeDoor");
+        var door = Play.Story<DragDoor>("fridgeDoor");
         Stand(play, 3f, 6.3f, 0f);
         play.Run("key E", "wait 4");
-        Assert.True(Of<GameObject>("fridgeEyes").activeSelf);
+        Assert.True(Play.Story<GameObject>("fridgeEyes").activeSelf);
         Saw(play, "Speaker: Холодильник", "Line: Закрой потом.");
         Assert.Equal(0f, door.Angle);
         play.Run("key E", "wait 2");
-        Assert.True(Get<bool>("fridgeVisited") && door.Angle > 90f);
+        Assert.True((bool)Play.RunValue("fridgeVisited") && door.Angle > 90f);
         play.Run("key E", "wait 2");             // later visits only swing the door
         Assert.True(door.Angle < 1f);
         Assert.Single(play.Lines, l => l.StartsWith("Line: Закрой потом."));
@@ -207,7 +194,7 @@ public class HomeStoryTests
     public void APointWithoutARolePlaysItsDefaultConversation()
     {
         var play = new Play(Scenes.City).Run("wait 1");
-        Of<GameObject>("transitCabin").SetActive(true);
+        Play.Story<GameObject>("transitCabin").SetActive(true);
         Stand(play, 0f, 101.5f, 0f);
         play.Run("key E", "wait 2");
         Saw(play, "Speaker: Правила салона", "Line: Не кормить стены.");
@@ -224,11 +211,11 @@ public class HomeStoryTests
         Stand(play, -0.5f, -2.5f, 180f, 550);   // keepsake 3, the belt
         play.Run("drag 0 -200", "wait 1", "key E", "wait 2.5");
         Saw(play, "Line: Ремень. Вернусь к этому");
-        Assert.Equal(0b1010000, Get<int>("found"));
+        Assert.Equal(0b1010000, (int)Play.RunValue("found"));
         Assert.True(Shown(3));
-        Put("hasMotherPhoto", true);
+        Play.SetRun(("hasMotherPhoto", true));
         play.Run("key E", "wait 8");
-        Assert.Equal(0b1011000, Get<int>("found"));
+        Assert.Equal(0b1011000, (int)Play.RunValue("found"));
         Saw(play, "Line: Мой старый ремень");
         Objective(play, "Найдите что-нибудь ценное  3/7");
     }
@@ -242,9 +229,9 @@ public class HomeStoryTests
         Stand(play, 4f, 2f, 90f);
         play.Run("key E", "wait 1");
         Saw(play, "Line: Экран спит.");
-        Assert.Equal(0, Get<int>("smartAttempts"));
+        Assert.Equal(0, (int)Play.RunValue("smartAttempts"));
         play = Home(Awoken);
-        Assert.Equal("O_O", Of<TMP_Text>("smartFace").text);
+        Assert.Equal("O_O", Play.Story<TMP_Text>("smartFace").text);
         Stand(play, 4f, 2f, 90f);
         play.Run("key E", "wait 2");
         Saw(play, "Line: Ладно. Чего тебе?");
@@ -259,13 +246,13 @@ public class HomeStoryTests
         var play = Home().Run("key E", "wait 1");   // the news
         Play.Find<BreadStoryPoint>("Fridge").Use();
         play.Run("wait 1");
-        Assert.False(Of<GameObject>("fridgeEyes").activeSelf || Play.Find<DialogueDirector>().IsPlaying);
+        Assert.False(Play.Story<GameObject>("fridgeEyes").activeSelf || Play.Find<DialogueDirector>().IsPlaying);
         play = Home(Awoken);
         Stand(play, 4f, 2f, 90f);
         play.Run("key E", "wait 1");
         Assert.True(Play.Find<DialogueDirector>().IsPlaying);
         Play.Find<BreadStoryPoint>("Fridge").Use();
         play.Run("wait 1");
-        Assert.False(Of<GameObject>("fridgeEyes").activeSelf);
+        Assert.False(Play.Story<GameObject>("fridgeEyes").activeSelf);
     }
 }

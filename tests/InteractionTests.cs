@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using DontBuyMilk.Building;
 using DontBuyMilk.Dialogue;
 using DontBuyMilk.Host;
@@ -14,9 +13,6 @@ namespace DontBuyMilk.Tests;
 
 public class InteractionTests
 {
-    const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-    static object Get(object target, string field) => target.GetType().GetField(field, Fields).GetValue(target);
-    static void Set(object target, string field, object value) => target.GetType().GetField(field, Fields).SetValue(target, value);
 
     // House after waking: the cursor is captured and Daniel is free.
     static Play Awake() => new Play(Scenes.House).Run("wait 5.2", "key E", "wait 5");
@@ -35,13 +31,9 @@ public class InteractionTests
     static string Prompt()
     {
         var reticle = Play.Find<InteractionReticle>();
-        var row = (RectTransform)Get(reticle, "interactRow");
-        return row != null && row.gameObject.activeInHierarchy ? ((TMP_Text)Get(reticle, "interactLabel")).text : null;
+        var row = (RectTransform)Play.Field(reticle, "interactRow");
+        return row != null && row.gameObject.activeInHierarchy ? ((TMP_Text)Play.Field(reticle, "interactLabel")).text : null;
     }
-
-    // The left button held (or let go) across frames, as `drag` holds it.
-    static void Hold(bool down) => typeof(Mouse).Assembly.GetType("UnityEngine.InputSystem.InputState")
-        .GetMethod("SetMouseButton").Invoke(null, new object[] { down });
 
     static readonly Vector3 LampSwitchStance = new(0.5f, 0f, 2.9f);
 
@@ -68,7 +60,7 @@ public class InteractionTests
         Assert.True(toggle.IsOn);
         Object.Destroy(wall);
 
-        Set(use, "useOnce", true);
+        SceneKit.Set(use, "useOnce", true);
         use.ResetUse();
         play.Run("wait 0.1", "key E", "wait 0.1", "key E");
         Assert.False(toggle.IsOn); // turned off by the first E only
@@ -126,19 +118,19 @@ public class InteractionTests
         var play = Awake();
         var drawer = AtDrawer(play);
         var player = Play.Find<PlayerController>();
-        Hold(true);
+        InputState.SetMouseButton(true); // held across frames, as `drag` holds it
         play.Run("wait 0.1");
         Assert.True(player.IsLookInputBlocked);
         // The camera 3.0 m from the drawer's nearest point (reach 2.7 + 0.6 = 3.3): still held, still dragging.
         player.transform.position = new Vector3(-1.5f, 0f, -0.48f);
         play.Run("mouse 0 -60", "wait 0.3");
         Assert.True(player.IsLookInputBlocked);
-        Assert.InRange((float)Get(drawer, "progress"), 0.3f, 0.9f);
+        Assert.InRange((float)Play.Field(drawer, "progress"), 0.3f, 0.9f);
         player.transform.position = new Vector3(-1.5f, 0f, 0.1f); // 3.5 m: let go
         play.Run("wait 0.1");
-        Hold(false);
+        InputState.SetMouseButton(false);
         Assert.False(player.IsLookInputBlocked);
-        Assert.Null(Get(Play.Find<PlayerInteraction>(), "grabbed"));
+        Assert.Null(Play.Field(Play.Find<PlayerInteraction>(), "grabbed"));
 
         // Closed again, it opens only up to a box standing 0.1 m in front of it, unless told to ignore the box.
         drawer.Close();
@@ -194,9 +186,9 @@ public class InteractionTests
         var story = Play.Find<BreadStory>();
         player.transform.position = new Vector3(0f, 0f, -97.3f);
         play.Run("wait 1");
-        Assert.False((bool)Get(story, "busy"));
+        Assert.False((bool)Play.Field(story, "busy"));
         exit.Open();
-        for (int frame = 0; frame < 120 && !(bool)Get(story, "busy"); frame++) play.Run("wait 0.017");
+        for (int frame = 0; frame < 120 && !(bool)Play.Field(story, "busy"); frame++) play.Run("wait 0.017");
         Assert.InRange(Mathf.Abs(exit.Angle), 50f, 65f);
     }
 
@@ -232,12 +224,12 @@ public class InteractionTests
     {
         var play = Awake();
         var toggle = Play.Find<InteractionToggle>();
-        GameObject bulb = ((GameObject[])Get(toggle, "activeWhenOn"))[0];
-        Light light = ((Light[])Get(toggle, "lights"))[0];
-        Transform lever = (Transform)Get(toggle, "lever");
+        GameObject bulb = ((GameObject[])Play.Field(toggle, "activeWhenOn"))[0];
+        Light light = ((Light[])Play.Field(toggle, "lights"))[0];
+        Transform lever = (Transform)Play.Field(toggle, "lever");
         int on = 0, off = 0;
-        ((UnityEvent)Get(toggle, "onTurnedOn")).AddListener(() => on++);
-        ((UnityEvent)Get(toggle, "onTurnedOff")).AddListener(() => off++);
+        ((UnityEvent)Play.Field(toggle, "onTurnedOn")).AddListener(() => on++);
+        ((UnityEvent)Play.Field(toggle, "onTurnedOff")).AddListener(() => off++);
         Assert.False(bulb.activeSelf || light.enabled);
 
         Stand(play, LampSwitchStance, 0f, 22f);

@@ -1,6 +1,6 @@
 using System.Linq;
-using System.Reflection;
 using DontBuyMilk.Dialogue;
+using DontBuyMilk.Host;
 using DontBuyMilk.Story;
 using UnityEngine;
 using UnityEngine.UI;
@@ -61,7 +61,7 @@ public class PauseTests
         Assert.Equal(1f, Time.timeScale);
         Assert.False(Shows("Resume"));
         play.Run("wait 1");
-        typeof(BreadStory).GetField("loadingScene", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Play.Find<BreadStory>(), true);
+        SceneKit.Set(Play.Find<BreadStory>(), "loadingScene", true);
         play.Run("key Escape");
         Assert.Equal(1f, Time.timeScale);
         Assert.False(Shows("Resume"));
