@@ -224,8 +224,8 @@ public static class HouseScene
         return door;
     }
 
-    // A 1.8 m figure box gets a head at 1.6 m, an Animator and, if asked, a 2D face on the head's +z side with a
-    // spatial voice muffled by walls (AudioOcclusion).
+    // A 1.8 m figure box gets a head at 1.6 m, an Animator and, if asked, a 2D face on the head's +z side (its
+    // voice, muffled by walls, is made by DialogueActor.Speak when it first speaks a clip).
     internal static DialogueActor Character(GameObject body, bool face)
     {
         var actor = body.AddComponent<DialogueActor>();
@@ -236,9 +236,6 @@ public static class HouseScene
         Renderer Part(string name, float x, float y) => Shape(name, new Vector3(x, y, 0.2f), new Vector3(0.06f, 0.03f, 0.01f), actor.head).GetComponent<Renderer>();
         actor.face.Configure(Part("Left eye", -0.06f, 0.03f), Part("Right eye", 0.06f, 0.03f), Part("Mouth", 0f, -0.07f),
             body.GetComponent<Renderer>(), Part("Left brow", -0.06f, 0.08f), Part("Right brow", 0.06f, 0.08f));
-        actor.face.speechSource = Node("Voice", Vector3.zero, actor.head).AddComponent<AudioSource>();
-        actor.face.speechSource.spatialBlend = 1f;
-        Set(actor.face.speechSource.gameObject.AddComponent<AudioOcclusion>(), "emitterRoot", body.transform);
         return actor;
     }
 

@@ -26,15 +26,10 @@ public class EventSystem : UIBehaviour
     }
 
     public GameObject currentSelectedGameObject => selected;
-    public bool alreadySelecting { get; private set; }
+    // No select/deselect events are sent, so a selection never starts inside another.
+    public bool alreadySelecting => false;
 
-    public void SetSelectedGameObject(GameObject selected)
-    {
-        if (alreadySelecting) return;
-        alreadySelecting = true;
-        this.selected = selected;
-        alreadySelecting = false;
-    }
+    public void SetSelectedGameObject(GameObject selected) => this.selected = selected;
 
     protected override void OnEnable()
     {

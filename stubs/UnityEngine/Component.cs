@@ -38,7 +38,7 @@ public class Component : Object
         return list.ToArray();
     }
 
-    static void AllInChildren<T>(GameObject g, bool includeInactive, List<T> into)
+    internal static void AllInChildren<T>(GameObject g, bool includeInactive, List<T> into)
     {
         if (!includeInactive && !g.activeInHierarchy) return;
         foreach (var c in g.components) if (c is T t) into.Add(t);

@@ -6,8 +6,6 @@ namespace UnityEngine;
 public static class Debug
 {
     static string Text(object message) => message?.ToString() ?? "Null";
-    public static void Log(object message) => Engine.Print("log: " + Text(message));
-    public static void Log(object message, Object context) => Log(message);
     public static void LogWarning(object message) => Engine.Print("warning: " + Text(message));
     public static void LogWarning(object message, Object context) => LogWarning(message);
     public static void LogError(object message) => Engine.Print("error: " + Text(message));

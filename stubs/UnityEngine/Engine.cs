@@ -89,8 +89,6 @@ public static class Engine
     }
 
     // Input: each helper holds the control for its frames, then lets go.
-    public static void Press(Key key) => Hold(new[] { key }, Time.FrameSeconds);
-
     public static void Hold(Key[] keys, float seconds)
     {
         foreach (Key key in keys) InputState.SetKey(key, true);

@@ -80,7 +80,7 @@ public sealed class GameObject : Object
         if (c is Behaviour b && Live && activeInHierarchy)
         {
             b.Awaken();
-            if (b.enabledFlag && activeInHierarchy) b.Enable();
+            if (activeInHierarchy) b.Enable();
         }
         return c;
     }
@@ -138,25 +138,18 @@ public sealed class GameObject : Object
 
     internal static bool Live => Engine.hold == 0;
 
-    internal void CollectBehaviours(List<Behaviour> into, bool activeOnly)
-    {
-        if (activeOnly && !activeInHierarchy) return;
-        foreach (var c in components) if (c is Behaviour b) into.Add(b);
-        foreach (var ch in tf.children) ch.go.CollectBehaviours(into, activeOnly);
-    }
-
     internal static void HierarchyActiveChanged(GameObject g, bool nowActive)
     {
         if (nowActive) { if (Live && g.sceneHandle != 0) Activate(g); return; }
         var list = new List<Behaviour>();
-        g.CollectBehaviours(list, false);
+        Component.AllInChildren(g, true, list);
         foreach (var b in list) b.Deactivate();
     }
 
     internal static void Activate(GameObject g)
     {
         var list = new List<Behaviour>();
-        g.CollectBehaviours(list, true);
+        Component.AllInChildren(g, false, list);
         Activate(list);
     }
 
@@ -168,7 +161,7 @@ public sealed class GameObject : Object
         {
             if (b.destroyed || !b.go.activeInHierarchy) continue;
             b.Awaken();
-            if (b.enabledFlag && !b.destroyed && b.go.activeInHierarchy) b.Enable();
+            if (b.go.activeInHierarchy) b.Enable();
         }
     }
 
@@ -187,7 +180,7 @@ public sealed class GameObject : Object
     internal void DestroyHierarchy()
     {
         var list = new List<Behaviour>();
-        CollectBehaviours(list, false);
+        Component.AllInChildren(this, true, list);
         foreach (var b in list) b.Deactivate();
         if (tf.parentTf is not null) { tf.parentTf.children.Remove(tf); tf.parentTf = null; }
         Teardown();

@@ -9,7 +9,6 @@ public struct Rect
     public float height { get; set; }
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
-    public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
     public Vector2 center { get => new(x + width / 2f, y + height / 2f); set { x = value.x - width / 2f; y = value.y - height / 2f; } }
 }
 
@@ -19,32 +18,13 @@ public struct Bounds
     public Vector3 center { get; set; }
     public Vector3 extents { get; set; }
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-
-    public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-    public Vector3 min => center - extents;
-    public Vector3 max => center + extents;
-
-    public bool Contains(Vector3 point)
-    {
-        Vector3 lo = min, hi = max;
-        return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
-    }
-    public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
-    public void Encapsulate(Vector3 point)
-    {
-        Vector3 lo = Vector3.Min(min, point), hi = Vector3.Max(max, point);
-        center = (lo + hi) * 0.5f;
-        extents = (hi - lo) * 0.5f;
-    }
 }
 
 public struct Ray
 {
-    Vector3 dir;
-    public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
+    public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction; }
     public Vector3 origin { get; set; }
-    public Vector3 direction { get => dir; set => dir = value.normalized; }
-    public Vector3 GetPoint(float distance) => origin + dir * distance;
+    public Vector3 direction { get; set => field = value.normalized; }
 }
 
 public struct Pose

@@ -10,7 +10,7 @@ public sealed class Shader : Object
     public static Shader Find(string name) => new Shader { name = name };
     public static int PropertyToID(string name)
     {
-        lock (ids) return ids.TryGetValue(name, out int id) ? id : ids[name] = ids.Count + 1;
+        return ids.TryGetValue(name, out int id) ? id : ids[name] = ids.Count + 1;
     }
 }
 

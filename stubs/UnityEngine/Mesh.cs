@@ -17,19 +17,15 @@ public struct BoneWeight
 
 public sealed class Mesh : Object
 {
-    int[][] triangles = { Array.Empty<int>() };
     internal Mesh() { }
     public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
     public BoneWeight[] boneWeights { get; set; } = Array.Empty<BoneWeight>();
     public Matrix4x4[] bindposes { get; set; } = Array.Empty<Matrix4x4>();
     public Bounds bounds { get; set; }
-    public int subMeshCount
-    {
-        get => triangles.Length;
-        set { int old = triangles.Length; Array.Resize(ref triangles, value); for (int i = old; i < value; i++) triangles[i] = Array.Empty<int>(); }
-    }
-    public int[] GetTriangles(int submesh) => (int[])triangles[submesh].Clone();
-    internal void SetTriangles(int[] indices, int submesh) => triangles[submesh] = indices;
+    public int subMeshCount { get; set; } = 1;
+    // No triangles are kept: every sub-mesh is empty.
+    public int[] GetTriangles(int submesh) =>
+        submesh >= 0 && submesh < subMeshCount ? Array.Empty<int>() : throw new IndexOutOfRangeException();
 }
 
 public sealed class MeshFilter : Component

@@ -113,7 +113,7 @@ public class Object
                 clone.name = source.name + "(Clone)";
             }
             finally { Engine.hold--; }
-            if (Engine.hold == 0 && clone.activeInHierarchy) GameObject.Activate(clone);
+            if (GameObject.Live && clone.activeInHierarchy) GameObject.Activate(clone);
             return (T)map[original];
         }
         var copy = (Object)memberwiseClone.Invoke(original, null);
@@ -195,9 +195,7 @@ public class Object
         if (!Serializer.IsSerializableClass(t) && v is not UnityEventBase) return v;
         var n = RuntimeHelpers.GetUninitializedObject(t);
         map[v] = n;
-        for (var b = t; b != null && b != typeof(object); b = b.BaseType)
-            foreach (var f in b.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                f.SetValue(n, CloneValue(f.GetValue(v), map));
+        foreach (var f in Fields(t)) f.SetValue(n, CloneValue(f.GetValue(v), map));
         return n;
     }
 }

@@ -145,8 +145,9 @@ public static class Physics
 
     static void Send(string message, (Collider t, Collider o) p)
     {
-        if (p.t != null && p.o != null) p.t.gameObject.SendToScripts(message, p.o);
-        if (p.t != null && p.o != null) p.o.gameObject.SendToScripts(message, p.t);
+        if (p.t == null || p.o == null) return;
+        p.t.gameObject.SendToScripts(message, p.o);
+        p.o.gameObject.SendToScripts(message, p.t);
     }
 }
 

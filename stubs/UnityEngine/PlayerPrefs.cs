@@ -28,7 +28,6 @@ public static class PlayerPrefs
                     string key = Uri.UnescapeDataString(p[1]);
                     if (p[0] == "i" && int.TryParse(p[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int i)) data[key] = i;
                     else if (p[0] == "f" && float.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) data[key] = f;
-                    else if (p[0] == "s") data[key] = Uri.UnescapeDataString(p[2]);
                 }
             return data;
         }
@@ -36,24 +35,18 @@ public static class PlayerPrefs
 
     public static float GetFloat(string key, float defaultValue = 0f) => Data.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
     public static int GetInt(string key, int defaultValue = 0) => Data.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-    public static string GetString(string key, string defaultValue = "") => Data.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
     public static void SetFloat(string key, float value) => Data[key] = value;
     public static void SetInt(string key, int value) => Data[key] = value;
-    public static void SetString(string key, string value) => Data[key] = value ?? "";
     public static bool HasKey(string key) => Data.ContainsKey(key);
-    public static void DeleteAll() => Data.Clear();
 
     public static void Save()
     {
         if (data == null || loadedFrom == null) return;
         string dir = Path.GetDirectoryName(Path.GetFullPath(loadedFrom));
         Directory.CreateDirectory(dir);
-        File.WriteAllLines(loadedFrom, data.Select(kv => kv.Value switch
-        {
-            int i => $"i\t{Uri.EscapeDataString(kv.Key)}\t{i.ToString(CultureInfo.InvariantCulture)}",
-            float f => $"f\t{Uri.EscapeDataString(kv.Key)}\t{f.ToString("R", CultureInfo.InvariantCulture)}",
-            _ => $"s\t{Uri.EscapeDataString(kv.Key)}\t{Uri.EscapeDataString((string)kv.Value)}",
-        }));
+        File.WriteAllLines(loadedFrom, data.Select(kv => kv.Value is int i
+            ? $"i\t{Uri.EscapeDataString(kv.Key)}\t{i.ToString(CultureInfo.InvariantCulture)}"
+            : $"f\t{Uri.EscapeDataString(kv.Key)}\t{((float)kv.Value).ToString("R", CultureInfo.InvariantCulture)}"));
     }
 
     internal static void Unload() => data = null;

@@ -192,11 +192,6 @@ public struct Matrix4x4
     public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(m03, m13, m23);
     public Vector3 MultiplyVector(Vector3 v) => new(
         m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return MultiplyPoint3x4(p) / (w == 0f ? 1f : w);
-    }
 
     // Gauss-Jordan with partial pivoting; a singular matrix gives zero, as Unity does.
     public Matrix4x4 inverse

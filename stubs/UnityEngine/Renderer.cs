@@ -41,8 +41,8 @@ public class Renderer : Component
             for (int i = 0; i < 8; i++)
             {
                 var p = space.TransformPoint(new Vector3(c.x + ((i & 1) == 0 ? -e.x : e.x), c.y + ((i & 2) == 0 ? -e.y : e.y), c.z + ((i & 4) == 0 ? -e.z : e.z)));
-                min = i == 0 ? p : new Vector3(Mathf.Min(min.x, p.x), Mathf.Min(min.y, p.y), Mathf.Min(min.z, p.z));
-                max = i == 0 ? p : new Vector3(Mathf.Max(max.x, p.x), Mathf.Max(max.y, p.y), Mathf.Max(max.z, p.z));
+                min = i == 0 ? p : Vector3.Min(min, p);
+                max = i == 0 ? p : Vector3.Max(max, p);
             }
             return new Bounds((min + max) * .5f, max - min);
         }
