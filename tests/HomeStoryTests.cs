@@ -119,13 +119,17 @@ public class HomeStoryTests
         Assert.False(play.Saw("Line: Ладно. Чего тебе?"));
         play.Run("key E", "wait 5", "key E", "wait 2");
         Saw(play, "Smart home face: -_o", "Smart home face: @_@", "Smart home face: O_O", "Line: У тебя под пальцем", "Line: Ладно. Чего тебе?");
+        var pages = (GameObject)Play.Field(Play.Find<DialogueView>(), "pagination");
+        Assert.True(pages.activeInHierarchy);  // six choices: two pages
         play.Run("key Digit2", "wait 0.5");     // the party: the lamp show
         Assert.True(lamp.enabled);
         play.Run("wait 5", "key E", "wait 6", "key Digit1", "wait 4", "key E", "wait 4");
         Assert.False(lamp.enabled);
         Saw(play, "Smart home face: ^_^", "Line: Холодильник отказался");
-        play.Run("key Digit1", "wait 4", "key E", "wait 2");   // «Открой входную дверь.»
+        play.Run("key Digit1", "wait 4");      // «Открой входную дверь.»
         Saw(play, "Line: Открываю.");
+        Assert.False(pages.activeInHierarchy);  // the arrows go with the choices
+        play.Run("key E", "wait 2");
         Assert.True(door.enabled && door.Angle > 90f);
         Assert.Equal(Chapter.Landing, (Chapter)Play.RunValue("chapter"));
         Objective(play, "Вызвать лифт");
