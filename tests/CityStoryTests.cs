@@ -3,6 +3,7 @@ using System.Reflection;
 using DontBuyMilk.Host;
 using DontBuyMilk.Story;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using Chapter = DontBuyMilk.Story.BreadStory.Chapter;
 using Role = DontBuyMilk.Story.BreadStoryPoint.Role;
@@ -103,7 +104,10 @@ public class CityStoryTests
         Assert.Equal((true, false), ((bool)Play.RunValue("memorySold"), (bool)Play.RunValue("hasMotherPhoto")));
         Assert.True(Play.Story<GameObject>("photoOnCounter").activeSelf && !Play.Story<GameObject>("shopBread").activeSelf);
         Assert.NotNull(Play.Find<AudioListener>().GetComponent<AudioLowPassFilter>()); // the memory interference
+        var overlay = ((RawImage)Play.Field(Play.Find<BreadStoryView>(), "interference")).gameObject;
+        Assert.True(overlay.activeSelf);                                                 // settled, still on
         play.Run("key S 2.5", "wait 1");
+        Assert.False(overlay.activeSelf);                                                // faded out outside
         Assert.Equal(Chapter.Returning, Play.RunValue("chapter"));
         Assert.False(Play.Story<GameObject>("milkShop").activeSelf);
         Assert.True(play.Saw("Сесть в обратный транспорт у места высадки."));

@@ -56,7 +56,7 @@ public class DialogueTests
     }
 
     // The news is an aside: shown without a conversation, in the receiver's voice from the bank through the TV's
-    // own source (not the director's), then cleared.
+    // own source (not the director's), with a row of alien glyphs under the announcer's line, then cleared.
     [Fact]
     public void TheNewsIsAnAsideThatClears()
     {
@@ -64,7 +64,8 @@ public class DialogueTests
         SceneKit.Set(Resources.Load<AlienVoiceBank>("Dialogue/AlienVoiceBank"), "clips", new[] { SceneKit.Clip("Alien voice", 2f) });
         play.Run("wait 6", "key E", "wait 8", "key E", "wait 1");
         var director = Play.Find<DialogueDirector>();
-        Assert.True(play.Saw("Line: Первое на нашей планете настоящее земное молоко!"));
+        Assert.True(play.Saw("Line: Первое на нашей планете настоящее земное молоко!\n◆◆◆ ◆ ◆◆◆ ◆◆◆◆ ◆◆◆◆◆ ◆◆◆ ◆◆◆!"));
+        Assert.Contains("Line: Так что там у нас, на повестке дня!", play.Lines);   // Daniel's own: no glyphs
         Assert.True(play.Saw("sound: Alien voice"));
         Assert.False(director.IsPlaying);
         Assert.Null(director.GetComponent<AudioSource>());

@@ -36,7 +36,15 @@ public class EndingTests
         Assert.True(play.Saw("Objective Label: Настроить телевизор на канал с квитанции."));
 
         Place(new Vector3(-3f, 0f, 0f), 90f);                 // the bed's view of the TV
-        play.Run("wait 0.5", "key E", "wait 5").Run(Tune()).Run("wait 25");
+        play.Run("wait 0.5", "key E", "wait 5");
+        var screen = Play.Story<GameObject>("portraitScreen").GetComponent<Renderer>();
+        Material signal = screen.sharedMaterial;                // the receiver's signal in place of the screen's own
+        float Signal(string name) => (float)signal.values[Shader.PropertyToID(name)];
+        Assert.Equal("EarthReceiver", signal.name);
+        float noise = Signal("_Reception");
+        play.Run(Tune()).Run("wait 25");
+        Assert.True(noise < 1f && Signal("_Reception") == 1f && Signal("_Stable") == 1f, $"{noise}");
+        Assert.NotSame(signal, screen.sharedMaterial);
         foreach (string line in new[] { "…ты кружку опять у самого края оставил…", "…я всё пытаюсь вспомнить, каким ты уехал…",
                      "…Даня? Если слышишь, оставь мне хоть слово…", "Земная станция. Сохранённое сообщение.",
                      "Я проверяю приёмник по воскресеньям.", "Пока тебя нет, из неё никто не пьёт.", "Нажмите запись" })

@@ -1,6 +1,7 @@
 // Stand-in for TextMeshPro text of the Unity engine (not the engine): holds the text and its settings and builds plain per-character info; nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -22,7 +23,8 @@ public abstract class TMP_Text : MaskableGraphic
             Announce();
         }
     }
-    internal override string shownText => value;
+    // What a reader sees: with rich text on, tags are gone and a <sprite> is one mark.
+    internal override string shownText => richText ? string.Concat(Characters().Select(c => c.sprite ? "◆" : value.Substring(c.index, 1))) : value;
 
     public TextAlignmentOptions alignment { get; set; }
     public bool enableAutoSizing { get; set; }
@@ -59,13 +61,32 @@ public abstract class TMP_Text : MaskableGraphic
 
     public void UpdateVertexData(TMP_VertexDataUpdateFlags flags) { }
 
-    // One character per source char (rich-text tags skipped, a <sprite> tag is one character), four vertices each.
+    // One character per shown character, four vertices each.
     private TMP_TextInfo Build()
     {
         Color c = color;
         var tint = new Color32(Byte(c.r), Byte(c.g), Byte(c.b), Byte(c.a));
         var vertex = new TMP_Vertex { color = tint };
         var chars = new List<TMP_CharacterInfo>();
+        foreach (var (index, sprite) in Characters())
+            chars.Add(new TMP_CharacterInfo
+            {
+                index = index, isVisible = sprite || !char.IsWhiteSpace(value[index]), vertexIndex = chars.Count * 4,
+                vertex_BL = vertex, vertex_TL = vertex, vertex_TR = vertex, vertex_BR = vertex,
+            });
+        var colors = new Color32[chars.Count * 4];
+        Array.Fill(colors, tint);
+        return new TMP_TextInfo
+        {
+            characterCount = chars.Count,
+            characterInfo = chars.ToArray(),
+            meshInfo = new[] { new TMP_MeshInfo { colors32 = colors } },
+        };
+    }
+
+    // The source index of each shown character: one per source char, rich-text tags skipped, a <sprite> tag is one.
+    private IEnumerable<(int index, bool sprite)> Characters()
+    {
         string s = value ?? "";
         bool noparse = false;
         for (int i = 0; i < s.Length; i++)
@@ -82,20 +103,8 @@ public abstract class TMP_Text : MaskableGraphic
                 }
                 if (!noparse) i = end;
             }
-            chars.Add(new TMP_CharacterInfo
-            {
-                index = start, isVisible = i > start || !char.IsWhiteSpace(s[i]), vertexIndex = chars.Count * 4,
-                vertex_BL = vertex, vertex_TL = vertex, vertex_TR = vertex, vertex_BR = vertex,
-            });
+            yield return (start, i > start);
         }
-        var colors = new Color32[chars.Count * 4];
-        Array.Fill(colors, tint);
-        return new TMP_TextInfo
-        {
-            characterCount = chars.Count,
-            characterInfo = chars.ToArray(),
-            meshInfo = new[] { new TMP_MeshInfo { colors32 = colors } },
-        };
     }
 
     private static byte Byte(float v) => (byte)Mathf.RoundToInt(Mathf.Clamp01(v) * 255f);
