@@ -14,11 +14,11 @@ namespace DontBuyMilk.Host;
 //   (Transport) post at (1.5, 0..2.4, 2); Клем (Conductor) at (-2, 0, 2.5); the ad (StreetAd) at (-4, 1.5, -1);
 //   Шов (Stitcher) at (4, 0, -1) facing west; a pedestrian (talks on E) walking x 8 -> 4 at z 8; a vehicle
 //   circling over (0, 8, 12). The lift station south: door hinged at (-0.6, 0, -5) swinging south (open it by
-//   dragging), its threshold trigger z -6.1..-5.1 leads into the lobby until the ride home; then the shade at
-//   z -8 is gone and the home lift (HomeLift) stands at (0, 0..2.1, -11.8). returnStart (0, 0, -2.5) yaw 180;
-//   the lobby's street return (0, 0, -3.5).
+//   dragging), its threshold trigger z -6.1..-5.1 leads into the lobby after the ride home; until then the shade
+//   covers the doorway at z -4.85. returnStart (0, 0, -2.5) yaw 180; the lobby's street return (0, 0, -3.5).
 // Lobby (interior) x -2..2, z -103..-97: arrival (0, 0, -99) yaw 180 facing Ора (voiced) at (0, 0, -101.5); the schedule
-//   (Inspect) on the east wall at (1.85, 1.5, -99), to the left; exit door hinged at (-0.6, 0, -97) behind,
+//   (Inspect) on the east wall at (1.85, 1.5, -99), to the left; the home lift (HomeLift) on the west wall at
+//   (-1.85, 0..2.1, -99), to the right; exit door hinged at (-0.6, 0, -97) behind,
 //   swinging north, its threshold trigger z -97.8..-97.
 // Cabin at (0, 0, 100): cabinStart (0, 0, 101.5) yaw 0 facing the rules (CabinRules) at (0, 1.5, 103.85).
 // Market at (100, 0, 0): marketStart (100, 0, 0) yaw 0; Куф (Inspector) at (98.8, 0, 1.8) facing the start;
@@ -60,12 +60,11 @@ public static class CityScene
         chat.actors.Add(new DialogueConversation.ActorBinding { id = "npc", displayName = "Прохожий" });
         Box("Vehicle", new Vector3(0f, 8f, 12f), new Vector3(2f, 1f, 4f), street).AddComponent<CityTraffic>().Configure(new Vector3(6f, 0.5f, 4f), 12f, 0f, false, 30f);
 
-        // The lift station: a door into its lobby (an interior) and, behind the shade, the home lift.
+        // The lift station: a door, behind the shade, into its lobby (an interior) with the home lift.
         Wall(street, -5f, -5f, -0.6f, -5f); Wall(street, 0.6f, -5f, 5f, -5f);
         Wall(street, -2f, -5f, -2f, -12f); Wall(street, 2f, -5f, 2f, -12f); Wall(street, -2f, -12f, 2f, -12f);
         DragDoor stationDoor = Door("Lift station door", new Vector3(-0.6f, 0f, -5f), new Vector3(0.6f, 1.05f, 0f), new Vector3(1.2f, 2.1f, 0.06f), street, 100f);
-        GameObject shade = Box("Lift passage shade", new Vector3(0f, 1.4f, -8f), new Vector3(3.8f, 2.8f, 0.2f), street);
-        Point(story, Role.HomeLift, "Home lift", new Vector3(0f, 1.05f, -11.8f), new Vector3(1.2f, 2.1f, 0.2f), street, "Ехать домой");
+        GameObject shade = Box("Lift passage shade", new Vector3(0f, 1.05f, -4.85f), new Vector3(1.2f, 2.1f, 0.1f), street);
         var station = Node("Lift station", new Vector3(0f, 0f, -5f), street).AddComponent<DistrictInterior>();
         Trigger("Lift station threshold", new Vector3(0f, 1f, -5.6f), 1f, 180f, street).AddComponent<DistrictThreshold>().Configure(station, stationDoor, false);
 
@@ -79,6 +78,7 @@ public static class CityScene
         Use(keeper, "Поговорить", station.Speak);
         Use(Solid("Lift schedule", new Vector3(1.85f, 1.5f, 1f), new Vector3(0.1f, 0.8f, 1f), lobby), "Читать",
             () => station.Inspect("Расписание лифтов. Жилой ходит только для тех, кто возвращается с покупкой."));
+        Point(story, Role.HomeLift, "Home lift", new Vector3(-1.85f, 1.05f, 1f), new Vector3(0.1f, 2.1f, 1.2f), lobby, "Ехать домой");
         Set(station, "story", story);
         Set(station, "room", lobby.gameObject);
         Set(station, "arrival", Node("Lobby arrival", new Vector3(0f, 0f, 1f), lobby, 180f).transform);

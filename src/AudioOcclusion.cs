@@ -20,8 +20,8 @@ public sealed class AudioOcclusion:MonoBehaviour
     {
         if(voice.spatialBlend<=0f||voice.bypassEffects)return;
         if(!voice.TryGetComponent<AudioOcclusion>(out var sampler))sampler=voice.gameObject.AddComponent<AudioOcclusion>();
-        if(!sampler.isActiveAndEnabled)return;
-        sampler.emitterRoot=body;sampler.ProbeImmediately();
+        sampler.emitterRoot=body;if(!sampler.isActiveAndEnabled)return;
+        sampler.ProbeImmediately();
     }
     void Awake(){source=GetComponent<AudioSource>();filter=GetComponent<AudioLowPassFilter>();}
     void OnEnable(){baseVolume=appliedVolume=source.volume;nextProbe=amount=target=0f;filter.enabled=false;}

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using DontBuyMilk.Building;
 using DontBuyMilk.City;
 using DontBuyMilk.Dialogue;
@@ -109,10 +110,10 @@ public class AmbientTests
         Assert.True(pupil.localPosition.x > 0.15f, pupil.localPosition.ToString());
     }
 
-    // The lobby with Ора's voiced line playing from her head (0, 1.6, -101.5) to Daniel's at (0, 1.7, -99).
+    // Back from the market, the lobby with Ора's voiced line playing from her head (0, 1.6, -101.5) to Daniel's at (0, 1.7, -99).
     static (Play, AudioSource, AudioLowPassFilter) OraSpeaks()
     {
-        var play = Load(Scenes.City);
+        var play = Load(Scenes.City, ("chapter", BreadStory.Chapter.Returning), ("returnedToStreet", true));
         Play.Find<DistrictInterior>().Enter();
         play.Run("wait 1.5", "key E", "wait 0.3");
         var occlusion = Play.Find<DialogueActor>("Ора").GetComponentInChildren<AudioOcclusion>();
@@ -141,6 +142,18 @@ public class AmbientTests
         Assert.False(filter.enabled);
         Assert.Equal(22000f, filter.cutoffFrequency, 0);
         Assert.Equal(0.5f, voice.volume, 3);
+
+        // A voice readied while Ора is put away is not muffled by her own body once she is back.
+        var ora = Play.Find<DialogueActor>("Ора");
+        ora.gameObject.SetActive(false);
+        object Call(string method, params object[] args) => typeof(AudioOcclusion).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        var pooled = (AudioSource)Call("CreateVoice", ora.EyePoint);
+        Call("Prepare", pooled, ora.transform);
+        ora.gameObject.SetActive(true);
+        pooled.clip = SceneKit.Clip("Ора voice", 4f);
+        pooled.Play();
+        play.Run("wait 0.3");
+        Assert.False(pooled.GetComponent<AudioLowPassFilter>().enabled);
     }
 
     [Fact]

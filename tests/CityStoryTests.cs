@@ -121,7 +121,7 @@ public class CityStoryTests
         play.Run("key E", "wait 12");
         Assert.True((bool)Play.RunValue("returnedToStreet") && Play.Story<GameObject>("streetSector").activeSelf);
         Assert.True(play.Saw("Вернуться домой через жилой лифт."));
-        play.Run("drag 0 300", "wait 1", "key W 3.5", "wait 0.5", "key E", "wait 3");
+        play.Run("drag 0 300", "wait 1", "key W 1.5", "wait 1.5", "mouse 900 0", "wait 0.3", "key E", "wait 3"); // through the lobby
         Assert.Equal("scene: House", play.Lines.Last(l => l.StartsWith("scene: ")));
         Assert.Equal(Chapter.Final, Play.Find<BreadStory>().Stage);
     }

@@ -146,6 +146,29 @@ public class DialogueTests
         Assert.Null(Play.Field(conductor, "gazeTarget"));
     }
 
+    // A shot line frames its shot; a gameplay line after it comes back to Daniel's own view.
+    [Fact]
+    public void AGameplayLineAfterAShotReturnsToDanielsView()
+    {
+        var play = new Play(Scenes.City).Run("wait 1");
+        var chat = Play.Find<DialogueConversation>("Pedestrian");
+        var shot = new GameObject("Side shot").AddComponent<DialogueShot>();
+        shot.transform.position = new Vector3(3f, 2f, 3f);
+        chat.shots.Add(new DialogueConversation.ShotBinding { id = "side", shot = shot });
+        DialogueAsset.Line first = chat.dialogue.lines[0];
+        (first.cameraMode, first.shot, first.next) = (DialogueAsset.CameraMode.Shot, "side", "second");
+        chat.dialogue.lines.Add(new DialogueAsset.Line { id = "second", speaker = "npc", text = "Ну?", cameraMode = DialogueAsset.CameraMode.Gameplay });
+        var view = ((Camera)Play.Field(Play.Find<DialogueDirector>(), "dialogueCamera")).transform;
+        Transform eyes = Play.Find<PlayerController>().GameplayCamera.transform;
+
+        chat.Play();
+        play.Run("wait 4");
+        Assert.True(Vector3.Distance(shot.transform.position, view.position) < 0.05f);
+        play.Run("key E", "wait 0.5");
+        Assert.True(play.Saw("Line: Ну?"));
+        Assert.True(Vector3.Distance(eyes.position, view.position) < 0.05f, view.position.ToString());
+    }
+
     // The same speaker and line always get the same clip, the one nearest the line's spoken length (90 letters, 3 s).
     [Fact]
     public void AlienVoiceBankPicksTheSameClipForTheSameSpeakerAndLine()

@@ -174,6 +174,11 @@ public class InteractionTests
         var play = new Play(Scenes.City).Run("wait 1");
         var player = Play.Find<PlayerController>();
         var door = Play.Find<DragDoor>("Lift station door");
+        Play.Find<DistrictInterior>().Enter();
+        play.Run("wait 1");
+        Assert.True(player.transform.position.z > -5f); // the lobby opens only after the ride home
+        Play.SetRun(("chapter", BreadStory.Chapter.Returning), ("returnedToStreet", true));
+        Play.Find<BreadStory>().Remind();
         Stand(play, new Vector3(0f, 0f, -4f), 180f);
         play.Run("key W 1.5", "wait 1");
         Assert.True(player.transform.position.z > -5f); // the shut door stops him

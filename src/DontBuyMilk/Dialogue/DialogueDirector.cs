@@ -231,7 +231,7 @@ namespace DontBuyMilk.Dialogue
             }
             // A line in gameplay mode while the gameplay camera is already live needs no camera
             // change; any other case starts a new blend.
-            if (next.cameraMode != DialogueAsset.CameraMode.Gameplay || !usingDialogueCamera) ChangeCamera(next);
+            if (next.cameraMode != DialogueAsset.CameraMode.Gameplay || usingDialogueCamera) ChangeCamera(next);
             var binding2 = conversation.FindActor(next.speaker);
             var actor2 = binding2?.actor;
             bool danielSpeaks = IsPlayerRole(binding2, next.speaker);

@@ -24,7 +24,7 @@ namespace DontBuyMilk.Story
 
         public void Enter()
         {
-            if (liftPassageShade == null || !story.CanWalkToHomeLift) story.UseInterior(this, false);
+            if (liftPassageShade == null || story.CanWalkToHomeLift) story.UseInterior(this, false);
         }
 
         // The shade is shown only while the home lift cannot be walked to.
