@@ -885,8 +885,8 @@ namespace DontBuyMilk.Story
                     Vector3 viewpoint = Vector3.Lerp(startView.position, closer, approach * (1f - turn * 0.82f));
                     Quaternion view = Quaternion.LookRotation(photoPoint - viewpoint);
                     player.SetScriptedView(new Pose(viewpoint, view), 58f);
-                    Vector3 left = viewpoint + view * new Vector3(0.18f, -0.195f, -0.04f);
-                    Vector3 leftHand = viewpoint + view * new Vector3(0.25f, -0.47f, 0.3f);
+                    Vector3 rightShoulder = viewpoint + view * new Vector3(0.18f, -0.195f, -0.04f);
+                    Vector3 rightHandRest = viewpoint + view * new Vector3(0.25f, -0.47f, 0.3f);
                     // The right hand rises through the lower-right edge instead of passing over
                     // the face, lifts the photograph, turns it toward Daniel, and drops to trouser.
                     Vector3 lifted = viewpoint + view * new Vector3(0.045f, -0.2f, 0.53f);
@@ -896,8 +896,8 @@ namespace DontBuyMilk.Story
                     Quaternion held = Quaternion.Slerp(liftedFrom.rotation, flip, turn)
                         * Quaternion.Euler(34f * drop, 0f, -17f * drop);
                     Vector3 targetGrip = rightHand + view * new Vector3(0.115f, 0.048f, -0.018f);
-                    Vector3 heldPosition = Vector3.Lerp(Vector3.Lerp(leftHand, grip, approach), targetGrip, turn);
-                    arms.Pose(1, left, heldPosition, view * new Vector3(0.9f, -1f, 0f),
+                    Vector3 heldPosition = Vector3.Lerp(Vector3.Lerp(rightHandRest, grip, approach), targetGrip, turn);
+                    arms.Pose(1, rightShoulder, heldPosition, view * new Vector3(0.9f, -1f, 0f),
                         Vector3.Slerp(forward, view * Vector3.up, turn * 0.68f), Mathf.Lerp(0.18f, 0.59f, turn));
                     arms.Pose(-1, viewpoint + view * new Vector3(-0.18f, -0.2f, -0.08f),
                         Vector3.Lerp(viewpoint + view * new Vector3(-0.31f, -0.48f, 0.12f),
@@ -973,9 +973,9 @@ namespace DontBuyMilk.Story
             // Without an actor there is no shot, and the conversation uses the ordinary camera.
             // The previous shot bindings are always cleared first.
             if (actor == null) return;
-            Vector3 player = this.player.StandingView.position;
+            Vector3 viewPoint = player.StandingView.position;
             Vector3 to = actor.EyePoint.position;
-            Vector3 facing = Vector3.ProjectOnPlane(to - player, Vector3.up);
+            Vector3 facing = Vector3.ProjectOnPlane(to - viewPoint, Vector3.up);
             // External conversations retain the ordinary camera. Only build this first-person
             // over-the-shoulder framing when Daniel and the resident are already a talking pair.
             if (facing.magnitude < 0.75f || facing.magnitude > 3.4f) return;
@@ -986,9 +986,9 @@ namespace DontBuyMilk.Story
             // used.
             for (int lean = -1; lean <= 1; lean += 2)
             {
-                Vector3 candidate = player - facing * ShoulderDistance
+                Vector3 candidate = viewPoint - facing * ShoulderDistance
                     + right * (LateralOffset * lean) + Vector3.up * VerticalOffset;
-                if (!FrameClear(player, candidate)) continue;
+                if (!FrameClear(viewPoint, candidate)) continue;
                 if (conversationShot == null)
                 {
                     GameObject runner = new GameObject("Conversation over shoulder");
@@ -997,7 +997,7 @@ namespace DontBuyMilk.Story
                 }
                 conversationShot.transform.SetPositionAndRotation(
                     candidate,
-                    Quaternion.LookRotation(Vector3.Lerp(to, player - Vector3.up * 0.18f, 0.28f) - candidate));
+                    Quaternion.LookRotation(Vector3.Lerp(to, viewPoint - Vector3.up * 0.18f, 0.28f) - candidate));
                 conversationShot.fieldOfView = 51f;
                 source.shots.Add(new DialogueConversation.ShotBinding { id = "portrait", shot = conversationShot });
                 // Only the entry line switches to the over-the-shoulder shot.
@@ -1327,18 +1327,18 @@ namespace DontBuyMilk.Story
         {
             // True when the refused record is the last unspent memory, so spending it empties the
             // archive.
-            bool lastIsWrong = RemainingMemories == (1 << index);
+            bool refusesLastMemory = RemainingMemories == (1 << index);
             // The vanished-record line plays only on the first refusal, and only if memories still
             // remain.
-            bool noticesWrongSecond = !lastIsWrong && !run.shopRefusedMemory;
-            string emptyLine = lastIsWrong ? "Пусто. Я даже не помню, что хотел показать следующим."
-                : noticesWrongSecond ? "Эта запись только что была здесь… Куда она делась?" : null;
+            bool noticesVanishedRecord = !refusesLastMemory && !run.shopRefusedMemory;
+            string noticedLine = refusesLastMemory ? "Пусто. Я даже не помню, что хотел показать следующим."
+                : noticesVanishedRecord ? "Эта запись только что была здесь… Куда она делась?" : null;
             DialogueAsset.Line refusal = Speech("refused", "npc", ShopRefusals[index],
-                emptyLine != null ? "noticed" : null, cue:() =>
+                noticedLine != null ? "noticed" : null, cue:() =>
                 { if (!SpendMemory(index)) return; run.shopRefusedMemory = true;
                   PlayMemoryInterference(false); Remind(); });
-            DialogueAsset.Line[] lines = emptyLine != null
-                ? new[] { refusal, Speech("noticed", "player", emptyLine) }
+            DialogueAsset.Line[] lines = noticedLine != null
+                ? new[] { refusal, Speech("noticed", "player", noticedLine) }
                 : new[] { refusal };
             // After each refusal, the device reopens to offer the next record.
             OpenConversation("Пах", lines, onComplete:() => OpenTradeDevice(BreadStoryPoint.Role.Baker, actor),
@@ -1514,15 +1514,15 @@ namespace DontBuyMilk.Story
                     {
                         float raw = elapsed / 2.3f;
                         float move = Mathf.SmoothStep(0f, 1f, raw);
-                        Vector3 leftPath = Vector3.Lerp(inside, body, move);
+                        Vector3 pathPoint = Vector3.Lerp(inside, body, move);
                         Vector3 look = Vector3.Lerp(body, closerLook, move);
-                        Vector3 forward = Vector3.ProjectOnPlane(look - leftPath, Vector3.up).normalized;
-                        float action = Mathf.Sin(raw * Mathf.PI);
-                        Vector3 position = Vector3.Lerp(leftPath, look, move) + Vector3.up * (Mathf.Sin(elapsed * 12f) * 0.15f * action);
+                        Vector3 forward = Vector3.ProjectOnPlane(look - pathPoint, Vector3.up).normalized;
+                        float stride = Mathf.Sin(raw * Mathf.PI);
+                        Vector3 position = Vector3.Lerp(pathPoint, look, move) + Vector3.up * (Mathf.Sin(elapsed * 12f) * 0.15f * stride);
                         // The jaws start opening at 61% of the approach and are fully open at its
                         // end.
                         float gape = Mathf.SmoothStep(0f, 1f, (raw - 0.61f) / 0.39f);
-                        worm.Sample(position, forward, elapsed, action, gape);
+                        worm.Sample(position, forward, elapsed, stride, gape);
                         if (!opened && gape > 0f)
                         {
                             opened = true;
@@ -1548,14 +1548,14 @@ namespace DontBuyMilk.Story
                         // The jaw closes between 55% and 86% of this phase. Black fades in from
                         // 43% to 71%.
                         float shut = Mathf.SmoothStep(0f, 1f, (raw - 0.55f) / 0.31f);
-                        Vector3 leftInside = Vector3.Lerp(closerLook, hinge + direction * 0.38f - Vector3.up * 0.12f, move);
-                        worm.Sample(leftInside, Vector3.Slerp(lookDirection, direction, move), 2.3f + elapsed, 0f, 1f - shut);
+                        Vector3 wormPosition = Vector3.Lerp(closerLook, hinge + direction * 0.38f - Vector3.up * 0.12f, move);
+                        worm.Sample(wormPosition, Vector3.Slerp(lookDirection, direction, move), 2.3f + elapsed, 0f, 1f - shut);
                         if (!closed && shut > 0f)
                         {
                             closed = true;
-                            PlayWormMouth(leftInside);
+                            PlayWormMouth(wormPosition);
                         }
-                        if (wormMouthAudio != null && wormMouthAudio.isPlaying) wormMouthAudio.transform.position = leftInside;
+                        if (wormMouthAudio != null && wormMouthAudio.isPlaying) wormMouthAudio.transform.position = wormPosition;
                         float turn = Mathf.SmoothStep(0f, 1f, (raw - 0.24f) / 0.64f);
                         Vector3 seatedPosition = hinge - direction * (0.95f * turn) - Vector3.up * (0.14f * turn);
                         Quaternion seatedLook = Quaternion.Slerp(worldLook, forwardLook, turn);
@@ -1721,11 +1721,11 @@ namespace DontBuyMilk.Story
         private void DeviceStowed()
         {
             EndModal();
-            System.Action retry = afterScannerStow;
+            System.Action queuedOffer = afterScannerStow;
             afterScannerStow = null;
             // The queued offer runs only while both the story and the scanner are still enabled.
             // It is cleared either way.
-            if (isActiveAndEnabled && scanner.isActiveAndEnabled) retry?.Invoke();
+            if (isActiveAndEnabled && scanner.isActiveAndEnabled) queuedOffer?.Invoke();
         }
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]

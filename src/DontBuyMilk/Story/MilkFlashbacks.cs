@@ -214,22 +214,21 @@ public sealed class MilkFlashbacks : MonoBehaviour
             var bones = winter.GetComponentsInChildren<Transform>(true);
             // Looks up bones by the "mixamorig:" prefix. Returns null when the rig does not have
             // that bone.
-            Transform F(string name) => System.Array.Find(bones, bone => bone.name == "mixamorig:" + name);
-            var left = F("LeftArm");
-            var right = F("RightArm");
+            Transform FindBone(string name) => System.Array.Find(bones, bone => bone.name == "mixamorig:" + name);
+            var left = FindBone("LeftArm");
+            var right = FindBone("RightArm");
             if (left == null || right == null) return;
-            // The upper arm nearer the wrist prop along x becomes the reaching arm. Note that the
-            // flag's name reads the opposite way.
-            bool rightReaches = Mathf.Abs(left.position.x - wrist.position.x) < Mathf.Abs(right.position.x - wrist.position.x);
-            string reach = rightReaches ? "Left" : "Right";
-            string free = rightReaches ? "Right" : "Left";
-            reachUpper = rightReaches ? left : right;
-            reachForearm = F(reach + "ForeArm");
-            reachHand = F(reach + "Hand");
-            freeUpper = rightReaches ? right : left;
-            freeForearm = F(free + "ForeArm");
-            freeHand = F(free + "Hand");
-            head = F("Head");
+            // The upper arm nearer the wrist prop along x becomes the reaching arm.
+            bool leftReaches = Mathf.Abs(left.position.x - wrist.position.x) < Mathf.Abs(right.position.x - wrist.position.x);
+            string reach = leftReaches ? "Left" : "Right";
+            string free = leftReaches ? "Right" : "Left";
+            reachUpper = leftReaches ? left : right;
+            reachForearm = FindBone(reach + "ForeArm");
+            reachHand = FindBone(reach + "Hand");
+            freeUpper = leftReaches ? right : left;
+            freeForearm = FindBone(free + "ForeArm");
+            freeHand = FindBone(free + "Hand");
+            head = FindBone("Head");
             if (head != null) headRest = head.rotation;
             // The prop sleeve and hand are hidden only when both rig hands were found, so one arm
             // is always shown.
