@@ -89,9 +89,9 @@ namespace DontBuyMilk.Story
                 - Vector3.up * 0.13f;
             // The ray starts 0.12 above the contact point and reaches 0.35, so it finds surfaces
             // down to 0.23 below it. A hit only lifts the point to 0.06 above the surface and
-            // never lowers it. The mask -5 covers every layer except layer 2.
+            // never lowers it. The default raycast mask covers every layer except layer 2.
             if (Physics.Raycast(point + Vector3.up * 0.12f, Vector3.down, out RaycastHit hit, 0.35f,
-                -5, QueryTriggerInteraction.Ignore)) point.y = Mathf.Max(point.y, hit.point.y + 0.06f);
+                Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) point.y = Mathf.Max(point.y, hit.point.y + 0.06f);
             return point;
         }
 

@@ -130,11 +130,11 @@ namespace DontBuyMilk.Story
         /// </summary>
         public void SetEyelids(float closure)
         {
-            const float maximumGap = .37f;
-            upperLid.anchorMin = new Vector2(0f, 1f - (maximumGap + .26f) * closure);
+            const float meetingLine = .37f;
+            upperLid.anchorMin = new Vector2(0f, 1f - (meetingLine + .26f) * closure);
             upperLid.anchorMax = Vector2.one;
             lowerLid.anchorMin = Vector2.zero;
-            lowerLid.anchorMax = new Vector2(1f, maximumGap * closure);
+            lowerLid.anchorMax = new Vector2(1f, meetingLine * closure);
             upperLid.gameObject.SetActive(closure > 0f);
             lowerLid.gameObject.SetActive(closure > 0f);
         }

@@ -96,13 +96,13 @@ namespace DontBuyMilk.Story
                     return Simplify(start, route);
                 }
                 state[best] = 1;
-                var ci = best % width; var cz = best / width;
+                var cx = best % width; var cz = best / width;
                 for (var ox = -1; ox <= 1; ox++)
                     for (var oz = -1; oz <= 1; oz++)
                     {
-                        var ni = ci + ox; var nz = cz + oz;
-                        if (ni < 0 || ni >= width || nz < 0 || nz >= height) continue;
-                        var next = nz * width + ni; if (state[next] != 0) continue;
+                        var nx = cx + ox; var nz = cz + oz;
+                        if (nx < 0 || nx >= width || nz < 0 || nz >= height) continue;
+                        var next = nz * width + nx; if (state[next] != 0) continue;
                         var point = Point(next);
                         var score = cost[best] + Vector3.Distance(point, previous);
                         if (score >= cost[next]) continue;

@@ -117,11 +117,11 @@ internal sealed class TelevisionTuner : System.IDisposable
     {
         // A frequency of 0 to 1 turns the knob from 135 to -135 degrees.
         knob.localRotation = Quaternion.Euler(90, 0, Mathf.Lerp(135, -135, frequency));
-        var spent = new Color(1, .56f, .19f);
+        var full = new Color(1, .56f, .19f);
         // Squaring reception keeps the lamp dim until the signal is strong. At 0.5, the lamp is
         // 25% of the way to full.
-        var lit = Color.Lerp(new Color(.14f, .045f, .009f), spent, reception * reception);
-        indicator.SetColor(ColorId, locked ? spent * 2.25f : lit);
+        var lit = Color.Lerp(new Color(.14f, .045f, .009f), full, reception * reception);
+        indicator.SetColor(ColorId, locked ? full * 2.25f : lit);
         // Volume moves at most 3 units per second. It goes from 0.5 with no reception down to
         // 0.025 at full.
         if (staticSource != null) staticSource.volume = Mathf.MoveTowards(staticSource.volume, Mathf.Lerp(.5f, .025f, reception), 3 * Time.deltaTime);

@@ -58,19 +58,19 @@ namespace DontBuyMilk.Story
             // The device travels over 5–60% of progress and the zoom reveal runs over 48–91%, so
             // the two overlap a little.
             float travel = Ease(.05f, .60f, t), reveal = Ease(.48f, .91f, t);
-            var hand = new Vector3(.26f, -.67f, .10f); var device = new Vector3(.055f, -.17f, .60f);
+            var hand = new Vector3(.26f, -.67f, .10f); var held = new Vector3(.055f, -.17f, .60f);
             // Adds a sideways offset during reveal and an arc that peaks at .025 m halfway through
             // the travel.
-            var loc = Vector3.Lerp(hand, device, travel); loc.x -= .045f * reveal; loc.y += .025f * Mathf.Sin(travel * Mathf.PI);
-            this.device.transform.SetPositionAndRotation(origin.position + origin.rotation * loc,
+            var loc = Vector3.Lerp(hand, held, travel); loc.x -= .045f * reveal; loc.y += .025f * Mathf.Sin(travel * Mathf.PI);
+            device.transform.SetPositionAndRotation(origin.position + origin.rotation * loc,
                 origin.rotation * Quaternion.Slerp(Quaternion.Euler(35, -32, -23), Quaternion.identity, travel));
             var aim = new Vector3(.005f, -.035f, .14f) * reveal;
             player.SetScriptedView(new Pose(origin.position + origin.rotation * aim, origin.rotation), Mathf.Lerp(originalFov, 45, reveal), false);
-            PoseArm(right, 1, this.device.transform.TransformPoint(new Vector3(.088f, -.070f, .010f)), t);
-            PoseArm(left, -1, this.device.transform.TransformPoint(new Vector3(-.075f, -.100f, .026f)), t);
+            PoseArm(right, 1, device.transform.TransformPoint(new Vector3(.088f, -.070f, .010f)), t);
+            PoseArm(left, -1, device.transform.TransformPoint(new Vector3(-.075f, -.100f, .026f)), t);
             // The overlay fades in only over the last 21% of progress, and input and cursor are
             // allowed only once fully open.
-            float mirror = Ease(.79f, 1, t); view.SetDeviceVisibility(mirror, requested && t >= .999f);
+            view.SetDeviceVisibility(Ease(.79f, 1, t), requested && t >= .999f);
             Cursor.visible = requested && t >= .999f;
         }
 
