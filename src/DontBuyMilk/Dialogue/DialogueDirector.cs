@@ -232,10 +232,10 @@ namespace DontBuyMilk.Dialogue
             // A line in gameplay mode while the gameplay camera is already live needs no camera
             // change; any other case starts a new blend.
             if (next.cameraMode != DialogueAsset.CameraMode.Gameplay || usingDialogueCamera) ChangeCamera(next);
-            var binding2 = conversation.FindActor(next.speaker);
-            var actor2 = binding2?.actor;
-            bool danielSpeaks = IsPlayerRole(binding2, next.speaker);
-            string speakerName = !string.IsNullOrWhiteSpace(binding2?.displayName) ? binding2.displayName : next.speaker;
+            var speakerBinding = conversation.FindActor(next.speaker);
+            var speakerActor = speakerBinding?.actor;
+            bool danielSpeaks = IsPlayerRole(speakerBinding, next.speaker);
+            string speakerName = !string.IsNullOrWhiteSpace(speakerBinding?.displayName) ? speakerBinding.displayName : next.speaker;
             if (danielSpeaks) speakerName = "Даниэль";
             bool alienSpeaks = !string.IsNullOrWhiteSpace(next.speaker) && !danielSpeaks;
             var voice = next.voice;
@@ -248,7 +248,7 @@ namespace DontBuyMilk.Dialogue
             // their actor if it accepts the clip, falling back to the foreground source for
             // generated clips.
             if (danielSpeaks && voice != null) PlayForegroundVoice(voice);
-            else if (actor2 != null && actor2.isActiveAndEnabled && actor2.Speak(voice, next.animateMouth)) speaking = actor2;
+            else if (speakerActor != null && speakerActor.isActiveAndEnabled && speakerActor.Speak(voice, next.animateMouth)) speaking = speakerActor;
             else if (useAlienReveal && voice != null) PlayForegroundVoice(voice);
             view.Show(this, speakerName, next, alienSpeaks,
                 useAlienReveal && voice != null ? voice.length : 0f);
@@ -492,18 +492,18 @@ namespace DontBuyMilk.Dialogue
             float speedForWeight = deltaTime > 0f ? Mathf.Clamp01(distanceMoved / (deltaTime * 0.95f)) : 0f;
             walkingWeight = Mathf.MoveTowards(walkingWeight, speedForWeight, deltaTime * 5f);
             float walkPhase = stepTravel / stepLength * Mathf.PI;
-            float breatheFrequency = breathTime * Mathf.PI * 0.65f;
+            float breathPhase = breathTime * Mathf.PI * 0.65f;
             // Sway fades in over the first 0.35 s of breathing, and restarts over 0.18 s after
             // each blended camera change so it does not jump at the start.
             float blend = Mathf.Clamp01(breathTime / 0.35f) *
                 (blendDuration > 0f ? Mathf.Clamp01(blendElapsed / ReturnFadeHalfSeconds) : 1f);
-            var offset = new Vector3(Mathf.Sin(breatheFrequency * 0.71f) * breathingDistance * 0.36f,
-                Mathf.Sin(breatheFrequency) * breathingDistance, 0f);
+            var offset = new Vector3(Mathf.Sin(breathPhase * 0.71f) * breathingDistance * 0.36f,
+                Mathf.Sin(breathPhase) * breathingDistance, 0f);
             offset += new Vector3(Mathf.Sin(walkPhase) * 0.019f,
                 -Mathf.Sin(walkPhase) * Mathf.Sin(walkPhase) * 0.029f, 0f) * walkingWeight;
-            var angles = new Vector3(Mathf.Sin(breatheFrequency) * breathingAngle,
-                Mathf.Sin(breatheFrequency * 0.43f) * breathingAngle * 0.45f,
-                Mathf.Cos(breatheFrequency * 0.72f) * breathingAngle * 0.5f - Mathf.Sin(walkPhase) * 0.55f * walkingWeight);
+            var angles = new Vector3(Mathf.Sin(breathPhase) * breathingAngle,
+                Mathf.Sin(breathPhase * 0.43f) * breathingAngle * 0.45f,
+                Mathf.Cos(breathPhase * 0.72f) * breathingAngle * 0.5f - Mathf.Sin(walkPhase) * 0.55f * walkingWeight);
             dialogueCamera.transform.SetPositionAndRotation(position + rotation * (offset * blend),
                 rotation * Quaternion.Euler(angles * blend));
             dialogueCamera.fieldOfView = Mathf.Lerp(blendFov, referenceFov, eased);
