@@ -186,8 +186,8 @@ public sealed class CharacterFace2D:MonoBehaviour
         // During play an unchanged state skips the property-block write. The cache is cleared on
         // enable and disable, so the first Apply after either always writes, and visibility above
         // is still updated on every call.
-        var dir=eye?new Vector4(direction.x,direction.y,0f,0f):Vector4.zero;float flatTilt=Mathf.Clamp(tilt,-1f,1f);if(Application.isPlaying){var state=(shape,dir,flatTilt);if(appliedSurfaces.TryGetValue(surface,out var previous)&&previous.Equals(state))return;appliedSurfaces[surface]=state;}
-        surface.GetPropertyBlock(properties);properties.SetFloat(Frame,shape.x);properties.SetVector(Gaze,dir);properties.SetFloat(Wide,shape.y);properties.SetFloat(Dilation,shape.z);properties.SetFloat(BrowRaise,shape.w);properties.SetFloat(BrowTilt,flatTilt);
+        var dir=eye?new Vector4(direction.x,direction.y,0f,0f):Vector4.zero;float clampedTilt=Mathf.Clamp(tilt,-1f,1f);if(Application.isPlaying){var state=(shape,dir,clampedTilt);if(appliedSurfaces.TryGetValue(surface,out var previous)&&previous.Equals(state))return;appliedSurfaces[surface]=state;}
+        surface.GetPropertyBlock(properties);properties.SetFloat(Frame,shape.x);properties.SetVector(Gaze,dir);properties.SetFloat(Wide,shape.y);properties.SetFloat(Dilation,shape.z);properties.SetFloat(BrowRaise,shape.w);properties.SetFloat(BrowTilt,clampedTilt);
         surface.SetPropertyBlock(properties);
     }
     void OnDisable()

@@ -75,13 +75,13 @@ public sealed class InteractionSlide : DragInteractionTarget
         if (!grabbed)
             return;
         // The axis is put into world space so it can be compared with the camera vectors.
-        Vector3 localAxis = transform.parent != null
+        Vector3 worldAxis = transform.parent != null
             ? transform.parent.TransformVector(openOffset) : openOffset;
         Vector3 world = (cameraForward * delta.y + cameraRight * delta.x) * metresPerMousePixel;
         // Projecting the mouse motion onto the axis and dividing by its squared length turns
         // metres into progress. With a 0.35 m axis, moving 0.035 m along it adds 0.1.
-        float requested = target + Vector3.Dot(world, localAxis) /
-            Mathf.Max(.0001f, localAxis.sqrMagnitude);
+        float requested = target + Vector3.Dot(world, worldAxis) /
+            Mathf.Max(.0001f, worldAxis.sqrMagnitude);
         target = Mathf.Clamp01(requested);
     }
 
