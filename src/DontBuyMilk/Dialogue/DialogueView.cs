@@ -134,16 +134,16 @@ namespace DontBuyMilk.Dialogue
             translationEnd = int.MaxValue;
             bool useAlienGlyphs = alienSpeech && alienGlyphs && !string.IsNullOrWhiteSpace(next.text);
             // Rich text stays off for plain lines so tags typed in the line show literally;
-            // noparse protects the English part when it is on.
+            // noparse protects the translated part when it is on.
             body.richText = useAlienGlyphs;
             if (useAlienGlyphs)
             {
                 body.spriteAsset = alienGlyphs;
-                string englishText = "<noparse>" + next.text + "</noparse>";
+                string translation = "<noparse>" + next.text + "</noparse>";
                 // The reveal stops at this source index, so the alien subtitle after it is visible
                 // at once.
-                translationEnd = englishText.Length;
-                body.text = englishText + "\n<size=76%><color=#BBA4E5>" + WriteAlienLine(next.text) + "</color></size>";
+                translationEnd = translation.Length;
+                body.text = translation + "\n<size=76%><color=#BBA4E5>" + WriteAlienLine(next.text) + "</color></size>";
             }
             else body.text = next.text;
             panel.SetActive(true);
